@@ -67,7 +67,6 @@ public sealed partial class AppService
     /// <summary>Result of renaming an account (first/last name).</summary>
     public sealed record NameResult(bool Sent, string? Error = null, string? Field = null);
     public sealed record NameChange(bool Saved, bool Closed = false, string? Error = null, string? Field = null);
-    public enum LaunchResult { Started, WaitingForSteam, Failed }
 }
 
 public sealed record DnsIpList(IReadOnlyList<string> Servers, string? Current, IReadOnlyList<string> Ips, int Max)

@@ -167,11 +167,11 @@ public sealed partial class AppService
 
     static ProbeTry InUseTry(TunnelConfig server, string mode, List<ProbePing> pings)
     {
-        // Ok when FlowTest.Holds accepts the pings with 4 as its threshold, OneWay if at least one
-        // ping answered, and Dead if none did.
+        // Ok when FlowTest.Holds accepts the pings with 4 as its threshold, Cut if at least one
+        // ping answered, and NoAnswer if none did.
         var flow = FlowTest.Holds(pings.Select(p => (p.Ms, p.Ok)), 4)
                 ? FlowResult.Ok
-                : pings.Any(p => p.Ok) ? FlowResult.OneWay : FlowResult.Dead;
+                : pings.Any(p => p.Ok) ? FlowResult.Cut : FlowResult.NoAnswer;
         return new(server.Label + " (اتصال فعلی)", server.Host, mode, flow, LocationTest.HoldMedian(pings), null);
     }
 

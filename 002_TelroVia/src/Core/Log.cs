@@ -2,17 +2,19 @@
  * The app's log: each line is stamped and appended to logs\app.log under the app's folder. Seq
  * counts the lines written in this run, so a report can tell whether the log moved.
  */
+using System.IO;
+
 namespace TelroVia.Core;
 
-public static class Log
+public sealed class Log : IDisposable
 {
-    static readonly object _lock = new();
-    static StreamWriter? _w;
-    static long _seq;
+    readonly object _lock = new();
+    StreamWriter? _w;
+    long _seq;
 
-    public static long Seq => Interlocked.Read(ref _seq);
+    public long Seq => Interlocked.Read(ref _seq);
 
-    public static void Write(string line)
+    public void Write(string line)
     {
         Interlocked.Increment(ref _seq);
         lock (_lock)
@@ -31,7 +33,7 @@ public static class Log
         }
     }
 
-    public static void Dispose()
+    public void Dispose()
     {
         lock (_lock) { _w?.Dispose(); _w = null; }
     }

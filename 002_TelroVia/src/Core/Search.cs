@@ -296,8 +296,6 @@ public sealed class SearchFlows
    }
 }
 
-/// <summary>A share target.</summary>
-public sealed record ShareKind(string Id, string Name, string Icon, bool Cable);
 
 
 /// <summary>A device on the network: its address, MAC, host name and kind.</summary>
