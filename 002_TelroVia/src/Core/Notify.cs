@@ -94,7 +94,6 @@ public sealed class NotifyState
     {
         // Only ids still on the server are kept, so the file stays small.
         var keep = Shown.Where(Known.Contains);
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         JsonFile.Write(file, new JsonObject
         {
             ["shown"] = new JsonArray([.. keep.Select(i => (JsonNode?)i)]),
