@@ -6,7 +6,6 @@
  * the id of a captcha parsed here and the user's answer to it.
  */
 using System.Text.Json.Nodes;
-using TelroVia.Shared;
 using TelroVia.Ui;
 
 namespace TelroVia.Core;

@@ -513,13 +513,13 @@ public sealed partial class AppService
                 // گزینه‌ی خودکار
                 list.Add(AutoMode.Choice());
                 list.AddRange(_acct.Servers.Select(s => new ServerChoice(s.Id, s.Name, s.Location, s.Host, s.Online,
-                    LocationLocks.Open(s) ? _pings.GetValueOrDefault(s.Id) : null, countryCode: s.CountryCode)
+                    LocationLocks.Open(s) ? _pings.GetValueOrDefault(s.Id) : null, false, CountryCode: s.CountryCode)
                 { Access = s.Access, Manual = s.Manual }));
                 list.AddRange(_gates.Where(g => !g.IsDownload).Select(g => new ServerChoice(
-                    g.ChoiceId, g.Name, "", g.Host, true, _pings.GetValueOrDefault(g.ChoiceId), countryCode: g.CountryCode, gate: true)));
+                    g.ChoiceId, g.Name, "", g.Host, true, _pings.GetValueOrDefault(g.ChoiceId), false, CountryCode: g.CountryCode, Gate: true)));
                 // گیت دانلود سریع جدا و با نام خودش می‌آید
                 list.AddRange(_gates.Where(g => g.IsDownload).Select(g => new ServerChoice(
-                    g.ChoiceId, DownloadServer.Name, "", g.Host, true, _pings.GetValueOrDefault(g.ChoiceId), countryCode: g.CountryCode, gate: true) { Download = true }));
+                    g.ChoiceId, DownloadServer.Name, "", g.Host, true, _pings.GetValueOrDefault(g.ChoiceId), false, CountryCode: g.CountryCode, Gate: true) { Download = true }));
                 // گزینه‌هایی که بسته‌ی حساب قفلشان می‌کند علامت می‌خورند
                 list = PackageLock.Mark(list, _acct.Info);
             }

@@ -9,7 +9,6 @@
  */
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using TelroVia.Shared;
 using TelroVia.Ui;
 using static TelroVia.Core.WinNet;
 
@@ -180,8 +179,8 @@ public sealed partial class AppService
 		return new AppState(
 			st, Engine.Busy, Recorder.Live, toasts, Matches.Count(),
 			GamepadBattery(), Log.Seq, Admin, Usage.Info, info,
-			Signed: id != null, Identifier: id, ImportedName: ImportedName,
-			Servers: menu, Saved: choice?.Id, Update: _update, Imported: imported)
+			SignedIn: id != null, Identifier: id, ImportedName: ImportedName,
+			Servers: menu, Active: choice?.Id, Update: _update, Imported: imported)
 		{
 			Announcements = _announcements,
 			NewVideos = NewVideosNow(),
@@ -234,7 +233,7 @@ public sealed partial class AppService
 		// حالت DNS: دکمه همان session را باز/بسته می‌کند؛ مستقل از responder/Busy گیم‌تونل
 		if (_dnsOnly != null)
 		{
-			Bg(() => Toast(DnsOnlyStop().Note, "info"));
+			Bg(() => Toast(DnsOnlyStop().Msg, "info"));
 			return true;
 		}
 		if (Prefs.PathPref == "dns" && !Direct && !Engine.State.Up && Engine.Busy == null)

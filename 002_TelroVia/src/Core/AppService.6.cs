@@ -15,9 +15,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
-using TelroVia.Shared;
 using TelroVia.Ui;
-using static TelroVia.Shared.JsonUtil;
 using L = TelroVia.Ui.L;
 
 namespace TelroVia.Core;
@@ -71,14 +69,14 @@ public sealed partial class AppService
         // No internet at all: nothing to report.
         if (WinNet.FallbackUplink() == null) return;
 
-        // The network field comes from the engine's current uplink, the router is left empty, the
+        // The network field comes from the engine's current uplink, the carrier is left empty, the
         // detail is shortened by ProblemReport.Cut, and the time is UTC.
         var p = new ProblemReport(
             ServerId: cfg.Id,
             Kind: kind,
             At: DateTime.UtcNow,
             Network: ProblemReport.NetworkOf(Engine.Uplink),
-            Router: null,
+            Carrier: null,
             Detail: ProblemReport.Cut(detail));
         // The log line is written only when the queue accepts the report, so a report Add turns
         // away leaves no trace.
@@ -603,7 +601,7 @@ public sealed partial class AppService
                 {
                     // The flag is cleared in finally, so a throwing search does not block later
                     // searches.
-                    try { _installed = GamesFinder.Find(games, g => Log.Write(g)); }
+                    try { _installed = GameFinder.Find(games, g => Log.Write(g)); }
                     finally { Interlocked.Exchange(ref _installedBusy, 0); }
                 });
             }

@@ -17,7 +17,6 @@ using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using TelroVia.Shared;
 using TelroVia.Ui;
 
 namespace TelroVia.Core;
@@ -316,9 +315,9 @@ Get-NetNeighbor -AddressFamily IPv4 -ErrorAction SilentlyContinue | Where-Object
             var cable = Cable.State.Phase == CableShare.Phase.On;
             var pick = Prefs.ShareDevice;
             var live = ShareDevices.LiveNeighbours(r.Out, HotspotPrefix, reachable.Contains);
-            now = live.Select(n => ShareDevices.ToDevice(n.Ip, n.Mac, n.Persistent, names, cable, pick)).ToList();
+            now = live.Select(n => ShareDevices.ToDevice(n.Ip, n.Mac, n.Live, names, cable, pick)).ToList();
             var ok = new HashSet<string>();
-            foreach (var (ip, _, _) in live.Where(n => n.Persistent)) ok.Add(ip);
+            foreach (var (ip, _, _) in live.Where(n => n.Live)) ok.Add(ip);
             reachable = ok;
         }
         catch (Exception)

@@ -13,8 +13,6 @@ using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using TelroVia.Shared;
-using TelroVia.Tunnel;
 
 namespace TelroVia.Core;
 

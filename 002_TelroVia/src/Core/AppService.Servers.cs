@@ -19,7 +19,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using TelroVia.Shared;
 using TelroVia.Ui;
 
 namespace TelroVia.Core;
@@ -169,7 +168,7 @@ public sealed partial class AppService
     {
         // Ok when FlowTest.Holds accepts the pings with 4 as its threshold, Cut if at least one
         // ping answered, and NoAnswer if none did.
-        var flow = FlowTest.Holds(pings.Select(p => (p.Ms, p.Ok)), 4)
+        var flow = FlowTest.Holds(pings.Select(p => (p.At, p.Ok)), 4)
                 ? FlowResult.Ok
                 : pings.Any(p => p.Ok) ? FlowResult.Cut : FlowResult.NoAnswer;
         return new(server.Label + " (اتصال فعلی)", server.Host, mode, flow, LocationTest.HoldMedian(pings), null);
@@ -284,7 +283,7 @@ public sealed partial class AppService
         if (_closing || Volatile.Read(ref _netBusy) == 1 || Engine.Busy != null || _dnsOnlyBusy || Recorder.Live.Active)
             return;
         if (Engine.State.Up) return;
-        if (_inet.Now != InternetStatus.Online) return;
+        if (_inet.Now != InternetState.Kind.Ok) return;
         NetRaw? before = _netBefore;
         if (before != null
             && DateTime.UtcNow - before.At < (before.Dead ? TimeSpan.FromSeconds(20) : NetBeforeEvery)

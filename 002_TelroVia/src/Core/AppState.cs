@@ -6,7 +6,6 @@
  * references, so lists and dictionaries are shared with the earlier snapshot rather than
  * duplicated.
  */
-using TelroVia.Shared;
 
 namespace TelroVia.Core;
 
@@ -33,8 +32,8 @@ public sealed record AppState(
     string? Active,
     LatestInfo? Update,
 
-    // whether the chosen activation can carry the FEC option
-    bool ActiveHasFec)
+    // whether the chosen activation is an imported config (not the site's)
+    bool Imported)
 {
     // ---- announcements + access state -----------------------------------------------------------------------
     /// <summary>Every current announcement bulletin; empty when there are none.</summary>

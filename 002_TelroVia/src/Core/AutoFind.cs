@@ -1,5 +1,8 @@
 namespace TelroVia.Core;
 
+/// <summary>Where an auto-find is: still searching, or done with a result.</summary>
+public enum AutoFindStage { Searching, Ready }
+
 /// <summary>Progress of an in-flight auto-find, for the UI (started.md §6).</summary>
 public sealed record AutoFindInfo(AutoFindStage Stage, string Phase, int Done, int Total, double ElapsedSeconds,
                                   AutoFindResult? Result);

@@ -1,7 +1,6 @@
 /*
  * Record of handshake age and time, receive and transmit counters, endpoint and port.
  */
-using TelroVia.Present;
 
 namespace TelroVia.Core;
 

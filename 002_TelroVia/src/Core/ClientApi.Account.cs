@@ -61,10 +61,10 @@ public partial class ClientApi
             JsonFile.Str(u, "lastName") ?? "",
             JsonFile.Str(u, "identifier") ?? "",
             ParseTraffic(a?["traffic"]),
-            deviceName: a is null ? null : JsonFile.Str(a["device"], "name"),
-            dashboardUrl: JsonFile.Str(links, "dashboard"),
-            registerUrl: JsonFile.Str(links, "register"),
-            forgotUrl: JsonFile.Str(links, "forgot"))
+            DeviceName: a is null ? null : JsonFile.Str(a["device"], "name"),
+            DashboardUrl: JsonFile.Str(links, "dashboard"),
+            RegisterUrl: JsonFile.Str(links, "register"),
+            ForgotUrl: JsonFile.Str(links, "forgot"))
         { EmailSupported = a is JsonObject o && o.ContainsKey("email"),
           Email = JsonFile.Str(a, "email"),
           Subscription = SubscriptionInfo.Parse(a?["subscription"]),

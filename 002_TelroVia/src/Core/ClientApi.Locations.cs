@@ -57,6 +57,7 @@ public partial class ClientApi
                 IsLocation = true,
                 Members = members,
                 Access = LocationAccess.Parse(d?["access"]),
+                Load = JsonFile.Num(d, "load") ?? 0,
                 Manual = JsonFile.Bool(d, "auto") == false
             });
         }

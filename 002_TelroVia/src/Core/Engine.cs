@@ -1462,6 +1462,9 @@ public sealed partial class Engine
         return true;
     }
 
+    /// <summary>An HTTP answer through the local proxy within five seconds.</summary>
+    private bool ProbeOk() => ProbeThrough(_probePort, TimeSpan.FromSeconds(5)).Ms != null;
+
     private bool HandshakeFresh(double timeout)
     {
         var sw = Stopwatch.StartNew();

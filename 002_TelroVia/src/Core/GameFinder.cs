@@ -407,6 +407,10 @@ public static partial class GameFinder
         [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
         interface IShellLinkW { void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int size, IntPtr data, uint flags); }
 
+        /// <summary>The shell's link object, created through COM.</summary>
+        [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+        class ShellLink { }
+
         /// <summary>
         /// Loads the .lnk through IPersistFile, reads its target into a 1024-character buffer,
         /// expands environment variables, and returns the path only if it ends in .exe. Load or

@@ -60,9 +60,49 @@ public class JsonApi
             try { if (text.Length > 0) json = JsonNode.Parse(text); }
             catch (JsonException) when (!res.IsSuccessStatusCode) { }
             catch (JsonException) { throw new ApiException(502, "bad_response", L.T("پاسخ سایت ناقص بود؛ دوباره امتحان کن")); }
-            if (res.IsSuccessStatusCode) return json;
-            throw new ApiException((int)res.StatusCode, JsonFile.Str(json, "code") ?? "http_" + (int)res.StatusCode,
+            if (res.IsSuccessStatusCode) { Accepted?.Invoke(); return json; }
+            var e = new ApiException((int)res.StatusCode, JsonFile.Str(json, "code") ?? "http_" + (int)res.StatusCode,
                 JsonFile.Str(json, "message") ?? L.T("سایت خطا داد؛ کمی بعد دوباره امتحان کن"), json);
+            Blocked?.Invoke(e);
+            throw e;
         }
+    }
+
+    /// <summary>Raised with every error reply the site sends, so a block shows wherever it comes from.</summary>
+    public event Action<ApiException>? Blocked;
+    /// <summary>Raised with every successful reply.</summary>
+    public event Action? Accepted;
+
+    /// <summary>A site path made absolute against the base URL's host; an absolute address is
+    /// kept when acceptable; anything else is null.</summary>
+    public string? SiteUrl(string? url) =>
+        string.IsNullOrWhiteSpace(url) ? null
+        : url.StartsWith('/') && !url.StartsWith("//") ? new Uri(new Uri(BaseUrl), url).ToString()
+        : AcceptableUrl(url, false) ? url : null;
+
+    /// <summary>The bytes at a site path or address, with the bearer token when given; null when
+    /// they cannot be had or pass maxBytes.</summary>
+    public async Task<byte[]?> Download(string pathOrUrl, long maxBytes, CancellationToken ct = default, string? token = null)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, pathOrUrl.StartsWith('/') ? BaseUrl + pathOrUrl : pathOrUrl);
+        if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        try
+        {
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(Timeout);
+            using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+            if (!res.IsSuccessStatusCode || res.Content.Headers.ContentLength > maxBytes) return null;
+            var data = await res.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
+            return data.Length <= maxBytes ? data : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { return null; }
+    }
+
+    /// <summary>Opens a site media path for streaming, passing on the Range header when given.</summary>
+    public Task<HttpResponseMessage> OpenMedia(string path, string? range, CancellationToken ct)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(BaseUrl), path));
+        if (range != null) req.Headers.TryAddWithoutValidation("Range", range);
+        return _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
     }
 }

@@ -48,7 +48,7 @@ public static class LineFec
              .. (IranMain ? new[] { "-prefer", "i" } : Array.Empty<string>()) ];
 
     /// <summary>آرگومان‌های اجرای linefec با یک هدف و در صورت وجود یک هدفِ دیگر.</summary>
-    public static string[] Args(string local, string target, string? also)
+    public static string[] Args(string local, string target, string? also = null)
         => also is null
             ? ["linefec", "-l", local, "-r", target]
             : ["linefec", "-l", local, "-r", target, "-also", also];
@@ -232,7 +232,7 @@ public static class LineFec
     public static bool HelperAlways => File.Exists(Switch("helper-always"));
 
     /// <summary>نشانی و درگاهی که در کلید «linefec-via» نوشته شده.</summary>
-    public static (string address, int port)? Via() => ParseVia(ReadVia());
+    public static (string Ip, int Port)? Via() => ParseVia(ReadVia());
 
     private static string? ReadVia()
     {
@@ -247,7 +247,7 @@ public static class LineFec
     }
 
     // فقط نشانیِ IPv4 با درگاهِ غیرصفر پذیرفته می‌شود.
-    public static (string address, int port)? ParseVia(string? text)
+    public static (string Ip, int Port)? ParseVia(string? text)
     {
         var s = text?.Trim();
         return string.IsNullOrEmpty(s) || !IPEndPoint.TryParse(s, out var ep) || ep.Port == 0 || ep.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork

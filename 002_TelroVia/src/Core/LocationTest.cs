@@ -13,7 +13,7 @@ using TelroVia.Ui;
 namespace TelroVia.Core;
 
 /// <summary>One way a location test run ends.</summary>
-public enum LocationTestKind { Pass, Cut, NoAnswer, Subscription, Failed, TierLocked }
+public enum LocationTestKind { Pass, Cut, NoAnswer, Subscription, Failed, TierLocked, Locked, Forbidden, Unavailable, NotRun }
 
 /// <summary>One attempt of one way: which choice, which way, and what came of it.</summary>
 public sealed record ProbeTry(string Server, string Host, string Mode, FlowResult? Result, double? Ms = null, string? Error = null);
@@ -137,7 +137,10 @@ public static class LocationTest
 }
 
 /// <summary>One ping's result: when it was measured (Unix seconds), or `(t, null)` for a drop.</summary>
-public sealed record ProbePing(double At, double? Ms);
+public sealed record ProbePing(double At, double? Ms)
+{
+    public bool Ok => Ms != null;
+}
 
 /// <summary>The result of one `probe-line` call — one sample of one host, under one setting.</summary>
 public sealed record ProbeResult(string Result, double? FirstMs, int Port, IReadOnlyList<ProbePing> Pings, string? Error = null)

@@ -8,7 +8,6 @@
  */
 using System.IO;
 using System.Text.Json.Nodes;
-using TelroVia.Shared;
 using TelroVia.Ui;
 
 namespace TelroVia.Core;
@@ -79,7 +78,7 @@ public static class DownloadProbe
         => items.Select((x, i) => (x, i, v: ms(x))).OrderBy(t => t.v is null ? 1 : 0).ThenBy(t => t.v ?? 0).ThenBy(t => t.i).Select(t => t.x).ToList();
 
     /// <summary>پینگ و دانلود (و در صورت نیاز آپلود) از پشت تونل؛ شکست در اجرا → null با پیام خطا.</summary>
-    public static (DownloadMeasure? m, string? error) Measure(GateConfig gate, Uplink via, int downSeconds, int upSeconds = 0, Action<double>? progress = null, CancellationToken ct = default)
+    public static (DownloadMeasure? M, string? Error) Measure(GateConfig gate, Uplink via, int downSeconds = 6, int upSeconds = 4, Action<double>? progress = null, CancellationToken ct = default)
     {
         var port = FreePort();
         Directory.CreateDirectory(Paths.Run);

@@ -50,6 +50,21 @@ public static partial class MultiLink
     [DllImport("userenv.dll", SetLastError = true)]
     private static extern bool RefreshPolicy(bool bMachine);
 
+    /// <summary>Once per run: sets the WcmValues policies to 0 so Windows keeps more than one
+    /// internet connected, then has Windows apply computer policy again.</summary>
+    private static void AllowTwoInternets()
+    {
+        if (_wcmDone || !OperatingSystem.IsWindows()) return;
+        _wcmDone = true;
+        try
+        {
+            using var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(WcmKey);
+            foreach (var v in WcmValues) k.SetValue(v, 0, Microsoft.Win32.RegistryValueKind.DWord);
+            RefreshPolicy(true);
+        }
+        catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
+    }
+
     /// <summary>
     /// An optional sink for messages; every call site invokes it with ?., so nothing happens while
     /// it is unset.

@@ -114,4 +114,8 @@ public sealed record AutoPolicy(int Version, bool DownloadEnabled, int StartKbps
         && GameKinds.SequenceEqual(o.GameKinds) && Dns.SequenceEqual(o.Dns);
 }
 
+/// <summary>What auto mode settled on: nothing, the game, a download, the subscription's best
+/// location, a choice capped by the plan's tier (for the game or a download), or a locked location.</summary>
+public enum AutoTarget { None, Nothing, Game, Download, Subscription, CappedByTier, DlCappedByTier, LocationLocked }
+
 public sealed record AutoDecision(AutoTarget Target, ServerChoice Choice);

@@ -8,7 +8,7 @@ namespace TelroVia.Core;
 
 /// <summary>One usable route: whether it goes direct or through a transit host, the host's IPv4 address, its entry port,
 /// extra entry ports, an optional FEC port and the measured delay beyond the host.</summary>
-public sealed record PathOption(string Via, string Host, int AwgPort, int[] AltPorts, int? FecPort, double? BeyondMs)
+public sealed record PathOption(string Via, string Host, int AwgPort, int[] AltPorts, int? FecPort, double? BeyondMs = null)
 {
     public static PathOption? FromJson(JsonNode? n)
     {

@@ -60,6 +60,10 @@ public static class ProfilePhoto
         return cached is not null ? PhotoStep.Remove : PhotoStep.Keep;
     }
 
+    /// <summary>Whether the bytes start like a JPEG or PNG image.</summary>
+    public static bool LooksRight(byte[]? b) =>
+        b is { Length: > 8 } && (b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF || b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G');
+
     /// <summary>اولین حرف واقعی نام؛ اگر نام حرف ندارد حرف نامِ دیگر، وگرنه خالی.</summary>
     public static string? Initial(string? name, string? fallback = null) =>
         FirstLetter(name) ?? FirstLetter(fallback);

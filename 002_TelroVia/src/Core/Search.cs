@@ -299,4 +299,8 @@ public sealed class SearchFlows
 
 
 /// <summary>A device on the network: its address, MAC, host name and kind.</summary>
-public sealed record SharedDevice(string Address, string Mac, string Host, string Kind);
+public sealed record SharedDevice(string Address, string Mac, string Host, string Kind)
+{
+    /// <summary>The entry is this computer.</summary>
+    public bool Self { get; init; }
+}

@@ -27,6 +27,9 @@ public sealed record ApiServer(string Id, string Name, string Location, string C
 
     public bool Manual { get; init; }
 
+    /// <summary>How busy the server is, as the site reports it (0 when it does not).</summary>
+    public double Load { get; init; }
+
     /// Reachability of a location container.
     public LocationAccess Access { get; init; }
 }

@@ -297,6 +297,18 @@ public static class ShareDevices
 		return hosts.Select(ip => (ip, found[ip])).ToList();
 	}
 
+	/// <summary>A probe result counts as alive when the address answered at all, even by refusing.</summary>
+	public static bool Alive(bool? probe) => probe != null;
+
+	/// <summary>A neighbour as a device: its recorded name, hardware address and kind; Self when
+	/// the name is this computer's.</summary>
+	public static SharedDevice ToDevice(string ip, string? mac, bool live, IReadOnlyDictionary<string, string> names, bool cable, string? picked)
+	{
+		var host = names.GetValueOrDefault(ip) ?? "";
+		return new(ip, mac ?? "", host, Classify(host, mac, picked, cable))
+			{ Self = host.Length > 0 && host.Split('.')[0].Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) };
+	}
+
 	/// <summary>The addresses the neighbour table holds as permanent, each once.</summary>
 	public static IReadOnlyList<string> PermanentOnes(string? output, string prefix) =>
 		Rows(output, prefix).Where(r => r.State == "Permanent")

@@ -327,7 +327,7 @@ public static class SimScore
     }
 
     public sealed record Entry(string Selection, string Name, string CountryCode,
-                               LocationTestKind Kind, Stats? Stats, string? Mode)
+                               LocationTestKind Kind, Stats? Stats = null, string? Mode = null)
     {
         /// <summary>
         /// Best, Ranked, Gap and Reason rely on this check before dereferencing Stats.

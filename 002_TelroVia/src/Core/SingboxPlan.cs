@@ -2,7 +2,6 @@
  * Gathers the inputs for building a sing-box routing configuration: required settings come through
  * the primary constructor, and optional routing choices through init properties.
  */
-using TelroVia.Shared;
 
 namespace TelroVia.Core;
 

@@ -3,7 +3,6 @@
  * it with object initializers, and with-expressions copy it with changed values. Value equality
  * compares two snapshots field by field.
  */
-using TelroVia.Shared;
 
 namespace TelroVia.Core;
 

@@ -146,6 +146,10 @@ public sealed partial record TunnelConfig
         Ways.Select(w => (JsonNode)new JsonObject
             { ["kind"] = w[..1], ["host"] = w[2..w.LastIndexOf(':')], ["port"] = int.Parse(w[(w.LastIndexOf(':') + 1)..]) }).ToArray());
 
+    /// <summary>This config sent along one path: its host, ports, FEC port, way and delay beyond it; the copy has no paths of its own.</summary>
+    TunnelConfig WithPath(PathOption o) => this with
+    { Host = o.Host, AwgPort = o.AwgPort, AltPorts = o.AltPorts, FecPort = o.FecPort, Via = o.Via, BeyondMs = o.BeyondMs, Paths = [] };
+
     /// Один конфиг на каждый путь; дубликаты host:port пропускаются.
     public List<TunnelConfig> Expand()
     {

@@ -53,6 +53,55 @@ public static partial class Wlan
         public int Hardware;
     }
 
+    /// <summary>Sets the software radio of every Wi-Fi adapter; true when Windows took it,
+    /// false when it refused, null when there is no WLAN service or adapter.</summary>
+    static bool? Radio(int state)
+    {
+        lock (Lock)
+        {
+            try
+            {
+                if (_handle == 0 && WlanOpenHandle(2, 0, out _, out _handle) != 0) { _handle = 0; return null; }
+                if (WlanEnumInterfaces(_handle, 0, out var list) != 0) return null;
+                try
+                {
+                    var n = Marshal.ReadInt32(list);
+                    if (n == 0) return null;
+                    var ok = true;
+                    for (var i = 0; i < n; i++)
+                    {
+                        // Each entry is the interface GUID, a 256-character description and its state.
+                        var id = Marshal.PtrToStructure<System.Guid>(list + 8 + i * 532);
+                        var data = new PhyRadioState { PhyIndex = 0, Software = state, Hardware = state };
+                        ok &= WlanSetInterface(_handle, ref id, OpRadioState, (uint)Marshal.SizeOf<PhyRadioState>(), ref data, 0) == 0;
+                    }
+                    return ok;
+                }
+                finally { WlanFreeMemory(list); }
+            }
+            catch (System.Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return null; }
+        }
+    }
+
+    /// <summary>One WlanQueryInterface call on the adapter; read gets the data and its size. The
+    /// Windows error is kept in _lastError.</summary>
+    static int? Query(string adapterId, int opCode, System.Func<nint, int, int?> read)
+    {
+        lock (Lock)
+        {
+            try
+            {
+                if (!System.Guid.TryParse(adapterId, out var id)) return null;
+                if (_handle == 0 && WlanOpenHandle(2, 0, out _, out _handle) != 0) { _handle = 0; return null; }
+                _lastError = WlanQueryInterface(_handle, ref id, opCode, 0, out var size, out var data, 0);
+                if (_lastError != 0) return null;
+                try { return read(data, (int)size); }
+                finally { WlanFreeMemory(data); }
+            }
+            catch (System.Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return null; }
+        }
+    }
+
     public static bool? TurnOn() => Radio(RadioOn);
     public static bool? TurnOff() => Radio(RadioOff);
 
