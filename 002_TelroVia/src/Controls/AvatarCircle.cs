@@ -47,7 +47,7 @@ public sealed class AvatarCircle : Grid
         Children.Add(_face); Children.Add(_letter); Children.Add(_person);
     }
 
-    public void Show(ImageSource? photo, string? letter)
+    public void Show(ImageSource? photo, string? letter = null)
     {
         if (photo != null)
         {

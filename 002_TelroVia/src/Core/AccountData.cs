@@ -65,7 +65,10 @@ public static class AccountStore
 
 /// <summary>A sign-in's outcome: the error to show (null on success) and, when the account is on
 /// too many devices, the list to pick one to replace.</summary>
-public sealed record SignInResult(string? Error, DeviceList? Devices);
+public sealed record SignInResult(string? Error, DeviceList? Limit)
+{
+    public bool Ok => Error == null;
+}
 
 /// <summary>The account's devices and how many it may have.</summary>
 public sealed record DeviceList(IReadOnlyList<DeviceInfo> Devices, int MaxDevices)

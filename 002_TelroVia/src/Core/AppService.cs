@@ -811,6 +811,26 @@ public sealed partial class AppService
         }
     }
 
+    public sealed record NameSent(bool Sent, string? Error = null, string? Field = null);
+
+    /// <summary>Sends the blocked account's corrected name with the block's rename token; the
+    /// block the site answers with (now holding the pending name) replaces the shown one.</summary>
+    public async Task<NameSent> SendBlockedName(string first, string last)
+    {
+        if (AccountBlock.Check(first, last) is { } bad) return new NameSent(false, bad.Item2, bad.Item1);
+        string? token;
+        lock (_blockLock) token = _block?.RenameToken;
+        if (token == null) return new NameSent(false, L.T("این درخواست دیگر معتبر نیست؛ دوباره وارد شو"));
+        try
+        {
+            var now = await Api.BlockedName(token, first, last).ConfigureAwait(false);
+            lock (_blockLock) if (_block != null) _block = AccountBlock.Keep(now, _block);
+            Log.Write("نام تازه برای بررسی مسدودی فرستاده شد");
+            return new NameSent(true);
+        }
+        catch (ApiException ex) { return new NameSent(false, ex.Message, ex.Field); }
+    }
+
     public async Task<NameChange> ChangeName(string first, string last)
     {
         // Rejected locally before any request. The check's second item becomes the message and its

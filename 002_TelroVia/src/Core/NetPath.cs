@@ -14,7 +14,7 @@ namespace TelroVia.Core;
 
 public sealed record SpeedUpdate(string Phase, PingResult Result);
 
-public sealed record LocationTestView(string Text, LocationTestKind? Kind);
+public sealed record LocationTestView(string Text, LocationTestKind? Kind = null);
 
 public sealed record NetView(bool Busy, NetRaw Before);
 

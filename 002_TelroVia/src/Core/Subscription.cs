@@ -17,14 +17,14 @@ public sealed record SubscriptionInfo(bool Active, bool Subscriber, string? Plan
 }
 
 public sealed record PlanInfo(string Id, string Slug, string Name, string Tier, long PriceToman, long TrafficBytes, int Days,
-    string? Description, string? ImageUrl, int DiscountPercent, long FinalPriceToman, string? DiscountEndsAt,
+    string? Description, string? ImageUrl, int DiscountPercent, long FinalPriceToman, DateTimeOffset? DiscountEndsAt,
     string Kind, bool Unlimited, string? Color)
 {
     public bool IsDownload => Kind == "download";
 
     /// <summary>The discount percent in force at now: none once DiscountEndsAt has passed.</summary>
     public int SaleAt(DateTimeOffset now) =>
-        DiscountPercent > 0 && (DiscountEndsAt is null || !DateTimeOffset.TryParse(DiscountEndsAt, out var end) || end > now)
+        DiscountPercent > 0 && (DiscountEndsAt is not { } end || end > now)
             ? DiscountPercent : 0;
 
     public long PriceAt(DateTimeOffset now) => SaleAt(now) > 0 ? FinalPriceToman : PriceToman;
@@ -34,7 +34,7 @@ public sealed record PlanInfo(string Id, string Slug, string Name, string Tier, 
             JsonFile.Str(p, "name") ?? "", JsonFile.Str(p, "tier") ?? "", (long)(JsonFile.Num(p, "priceToman") ?? 0),
             (long)(JsonFile.Num(p, "trafficBytes") ?? 0), (int)(JsonFile.Num(p, "days") ?? 0), JsonFile.Str(p, "description"),
             JsonFile.Str(p, "imageUrl"), (int)(JsonFile.Num(p, "discountPercent") ?? 0),
-            (long)(JsonFile.Num(p, "finalPriceToman") ?? JsonFile.Num(p, "priceToman") ?? 0), JsonFile.Str(p, "discountEndsAt"),
+            (long)(JsonFile.Num(p, "finalPriceToman") ?? JsonFile.Num(p, "priceToman") ?? 0), DateTimeOffset.TryParse(JsonFile.Str(p, "discountEndsAt"), out var ends) ? ends : null,
             JsonFile.Str(p, "kind") ?? "game", JsonFile.Bool(p, "unlimited") ?? false, JsonFile.Str(p, "color"));
 }
 

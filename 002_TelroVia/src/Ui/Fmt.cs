@@ -18,6 +18,9 @@ public static class Fmt
     /// <summary>Keeps a left-to-right piece whole inside right-to-left text (a no-op in English).</summary>
     public static string Iso(string s) => L.English ? s : "\u2066" + s + "\u2069";
 
+    /// <summary>A number rounded to a whole one, Latin digits.</summary>
+    public static string R(double v) => Math.Round(v).ToString("0", CultureInfo.InvariantCulture);
+
     public static string D1(double v) => v.ToString("0.#", Inv);
 
     /// <summary>A byte count in the UI's digits and units.</summary>

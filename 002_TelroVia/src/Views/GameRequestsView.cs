@@ -57,7 +57,7 @@ public sealed class GameRequestsView : UserControl, IView
     {
         _w = w;
         _name.MaxLength = 60;
-        _nameInput = new("name", L.T("اسم بازی"), _name, tips: L.T("مثلاً Valorant یا Call of Duty"));
+        _nameInput = new("name", L.T("اسم بازی"), _name, hint: L.T("مثلاً Valorant یا Call of Duty"));
         // Enter submits just like the button. Marking the key handled keeps it from going any
         // further.
         _name.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await Send(); } };

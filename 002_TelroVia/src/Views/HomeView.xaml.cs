@@ -447,7 +447,7 @@ public partial class HomeView : UserControl, IView
     void RenderNet(AppState s, bool busyElsewhere)
     {
         NetView n = s.Net;
-        bool on = !busyElsewhere && !s.Status.Up && s.Internet.Kind == InternetKind.Fine
+        bool on = !busyElsewhere && !s.Status.Up && s.Internet.Kind == InternetState.Kind.Ok
                   && (n.Before != null || n.Busy);
         NetCard.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         if (!on) return;

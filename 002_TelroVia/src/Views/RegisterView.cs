@@ -78,11 +78,11 @@ public sealed class RegisterView : UserControl, IView
         var first = new FormInput("firstName", L.T("نام"), _first);
         var last = new FormInput("lastName", L.T("نام خانوادگی"), _last);
         var phone = new FormInput("phone", L.T("شماره موبایل"), _phone,
-            placeholder: "09121234567", note: L.T("کد تأیید شش‌رقمی با پیامک به همین شماره فرستاده می‌شود."));
+            placeholder: "09121234567", hint: L.T("کد تأیید شش‌رقمی با پیامک به همین شماره فرستاده می‌شود."));
         var email = new FormInput("email", L.T("ایمیل (اختیاری)"), _email,
-            placeholder: "you@gmail.com", note: L.T("اگر بنویسی، می‌توانی با ایمیل هم وارد شوی."));
+            placeholder: "you@gmail.com", hint: L.T("اگر بنویسی، می‌توانی با ایمیل هم وارد شوی."));
         var referral = new FormInput("ref", L.T("کد دعوت (اختیاری)"), _ref,
-            note: L.T("اگر دوستی تو را دعوت کرده، کد او را بنویس."));
+            hint: L.T("اگر دوستی تو را دعوت کرده، کد او را بنویس."));
         // The key given to each FormInput matches the keys used in the errors dictionary and in
         // DetailFields, which is how both local and server errors reach the right field.
         _inputs = [first, last, phone, email, _pw.Password, _pw.Confirm, referral, _captcha.Input];
