@@ -1,46 +1,85 @@
-using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using TelroVia.Core;
 using Xunit;
 
 namespace TelroVia.Tests;
 
-/// <summary>Register, sign out and sign in through AppService against the API stand-in (ApiBase is built in).</summary>
+/// <summary>Sign-up, sign-in, password reset, account and name through AppService against the API stand-in.</summary>
 [Collection("paths")]
-public class AccountTests : IDisposable
+public class AccountTests : AppFixture
 {
-    readonly string _root = Directory.CreateTempSubdirectory("telrovia-").FullName;
-    public AccountTests() => Paths.Init("TelroVia", _root);
-    public void Dispose() => Directory.Delete(_root, true);
-
-    static async Task<string> Code(HttpClient http, string url, string to) =>
-        (await http.GetFromJsonAsync<JsonObject>(url + "/_stub/last-code?to=" + Uri.EscapeDataString(to)))!["code"]!.GetValue<string>();
-
     [Fact]
     public async Task Register_ThenSignOutAndIn_KeepsTheTokenForTheNotifier()
     {
-        using var app = ApiStub.Server.Start(ClientApi.DefaultBase());
-        var url = ClientApi.DefaultBase();
-        using var http = new HttpClient();
-        var svc = new AppService();
-
-        var (cap, _) = await svc.Captcha();
-        var (started, err) = await svc.RegisterStart(new SignUpForm("علی", "رضایی", "09121234567", null, "secret-123", null),
-            cap!.Id, await Code(http, url, "captcha:" + cap.Id));
-        Assert.Null(err);
-        Assert.NotNull(await svc.RegisterVerify(started!.PendingId, "000000", "09121234567"));
-        Assert.Null(await svc.RegisterVerify(started.PendingId, await Code(http, url, "09121234567"), "09121234567"));
-        Assert.True(svc.SignedIn);
+        var (cap, _) = await Svc.Captcha();
+        var (started, _) = await Svc.RegisterStart(new SignUpForm("علی", "رضایی", "09121234567", null, "secret-123", null),
+            cap!.Id, await Code("captcha:" + cap.Id));
+        Assert.NotNull(await Svc.RegisterVerify(started!.PendingId, "000000", "09121234567"));
+        Assert.Null(await Svc.RegisterVerify(started.PendingId, await Code("09121234567"), "09121234567"));
+        Assert.True(Svc.SignedIn);
         Assert.NotNull(Notify.Token());
 
-        await svc.Logout();
-        Assert.False(svc.SignedIn);
+        await Svc.Logout();
+        Assert.False(Svc.SignedIn);
         Assert.Null(Notify.Token());
 
-        Assert.NotNull((await svc.Login("09121234567", "wrong-pass")).Error);
-        Assert.Equal("رمز عبور را بنویس", (await svc.Login("09121234567", "")).Error);
-        Assert.Null((await svc.Login("09121234567", "secret-123")).Error);
-        Assert.True(svc.SignedIn);
+        Assert.NotNull((await Svc.Login("09121234567", "wrong-pass")).Error);
+        Assert.Equal("رمز عبور را بنویس", (await Svc.Login("09121234567", "")).Error);
+        Assert.True((await Svc.Login("09121234567", "secret-123")).Ok);
         Assert.Equal("علی", AccountStore.Load()!.Info!.FirstName);
+    }
+
+    [Fact]
+    public async Task ForgotPassword_ResetsItWithTheSentCode()
+    {
+        await Register();
+        await Svc.Logout();
+        var (cap, _) = await Svc.Captcha();
+        var (sent, err) = await Svc.ForgotPassword("09121234567", cap!.Id, await Code("captcha:" + cap.Id));
+        Assert.Null(err);
+        Assert.Equal("sms", sent!.Channel);
+        Assert.NotNull(await Svc.ResetPassword("09121234567", "000000", "new-secret-1"));
+        Assert.Null(await Svc.ResetPassword("09121234567", await Code("09121234567"), "new-secret-1"));
+        Assert.False((await Svc.Login("09121234567", "secret-123")).Ok);
+        Assert.True((await Svc.Login("09121234567", "new-secret-1")).Ok);
+    }
+
+    [Fact]
+    public async Task Account_EmailDevicesAndPhoto()
+    {
+        await Register();
+        Assert.NotNull(await Svc.SendEmailCode("not-an-email"));
+        Assert.Null(await Svc.SendEmailCode("ali@example.com"));
+        Assert.Null(await Svc.VerifyEmail("ali@example.com", await Code("ali@example.com")));
+        Svc.RefreshAccount();
+        Assert.Equal("ali@example.com", Svc.Account!.Email);
+
+        var (list, _) = await Svc.Devices();
+        var me = Assert.Single(list!.Devices);
+        Assert.True(me.Current);
+
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 0xFF, 0xD9];
+        Assert.Null(await Svc.SetPhoto(jpeg));
+        Assert.Equal(jpeg, Svc.PhotoNow()!.Value.Jpeg);
+        Assert.Null(await Svc.RemovePhoto());
+        Assert.Null(Svc.PhotoNow());
+
+        Assert.Null(await Svc.RemoveDevice(me.Id));
+        Assert.Equal(401, (await Svc.Devices()).Item2!.Status);
+    }
+
+    [Fact]
+    public async Task Name_ChangedAndBlockedNameSent()
+    {
+        await Register();
+        Assert.Equal("firstName", (await Svc.ChangeName("", "x")).Field);
+        Assert.True((await Svc.ChangeName("رضا", "کریمی")).Saved);
+        Assert.Equal("رضا", Svc.Account!.FirstName);
+
+        await StubPost("/_stub/users/09121234567", new { block = new { message = "نامت را درست کن", nameBlock = true } });
+        await Svc.Logout();
+        Assert.False((await Svc.Login("09121234567", "secret-123")).Ok);
+        Assert.True(Svc.Block!.NameBlock);
+        Assert.True((await Svc.SendBlockedName("رضا", "کریمی")).Sent);
+        Assert.Equal("کریمی", Svc.Block!.Pending!.LastName);
     }
 }
