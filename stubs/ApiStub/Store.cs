@@ -102,7 +102,8 @@ public sealed class Store {
         var now = DateTime.UtcNow;
         foreach (var (title, kind, days) in new[] { ("پینگ eFootball با سرور آلمان", "quality", 2), ("یک مسابقهٔ کامل بدون لگ", "gameplay", 12), ("تنظیم وای‌فای برای بازی", "quality", 60) }) {
             var n = Videos.Count + 1;
-            var v = new Video(Guid.NewGuid().ToString(), title, "ویدئوی نمونهٔ شمارهٔ " + n, kind, $"/media/videos/v{n}.mp4", $"/media/videos/v{n}.png",
+            var id = Guid.NewGuid().ToString();
+            var v = new Video(id, title, "ویدئوی نمونهٔ شمارهٔ " + n, kind, $"/media/videos/{id}.mp4", $"/media/videos/{id}.png",
                 45 * n, 1280, 720, now.AddDays(-days));
             Videos.Add(v);
             Media[v.Src] = (RandomNumberGenerator.GetBytes(64 * 1024), "video/mp4");
