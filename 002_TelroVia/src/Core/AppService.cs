@@ -128,7 +128,7 @@ public sealed partial class AppService
     private volatile string? _dnsOnlyNote;
     private DateTime _tipsAt;
     private List<HealthTips.Tip>? _tipsDue;
-    private readonly HealthTips.Load _otherLoad;
+    private readonly HealthTips.Load _otherLoad = new();
     private NetworkInterface? _loadNic;
     private int _loadNicIndex;
     private volatile IReadOnlyList<FoundGame>? _installed;
