@@ -46,6 +46,11 @@ public partial class App : Application
             b.Freeze();
             Resources[c[0]] = b;
         }
+        // The usage bar's fill while it is not a warning.
+        var brand = new System.Windows.Media.LinearGradientBrush(((System.Windows.Media.SolidColorBrush)Resources["Accent"]).Color,
+            ((System.Windows.Media.SolidColorBrush)Resources["On"]).Color, 0);
+        brand.Freeze();
+        Resources["BrandGradient"] = brand;
     }
 
     /// <summary>Starts this program as administrator; when that is allowed, this one closes.</summary>

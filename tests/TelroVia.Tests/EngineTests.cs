@@ -41,6 +41,14 @@ public class EngineTests : AppFixture
     }
 
     [Fact]
+    public void PingAndSpeed_AsksForASignInFirst()
+    {
+        var (ping, error) = Svc.PingAndSpeed(_ => Assert.Fail("no test may start"));
+        Assert.Null(ping);
+        Assert.Equal("اول وارد حسابت شو یا مسیر «بدون سرور» را انتخاب کن", error);
+    }
+
+    [Fact]
     public async Task ProblemReport_ReachesTheSite()
     {
         await Register();
