@@ -86,6 +86,12 @@ public class ServiceTests : AppFixture
         Assert.True(Svc.SelectServer(open.Id));
         Assert.Equal(open.Id, Svc.Prefs.ActiveServer);
         Assert.Contains(choices, c => c.TierLocked);
+
+        // A location the plan does not open is not tested; an open one is, and its verdict is kept.
+        Assert.False(Svc.TestLocation(choices.Single(c => c.TierLocked).Id));
+        Assert.True(Svc.TestLocation(open.Id));
+        for (var i = 0; i < 600 && !Svc.LocationTests().ContainsKey(open.Id); i++) Thread.Sleep(100);
+        Assert.True(Svc.LocationTests().ContainsKey(open.Id));
     }
 
     [Fact]
