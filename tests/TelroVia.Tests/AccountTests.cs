@@ -13,7 +13,10 @@ public class AccountTests : AppFixture
         var (cap, _) = await Svc.Captcha();
         var (started, _) = await Svc.RegisterStart(new SignUpForm("علی", "رضایی", "09121234567", null, "secret-123", null),
             cap!.Id, await Code("captcha:" + cap.Id));
-        Assert.NotNull(await Svc.RegisterVerify(started!.PendingId, "000000", "09121234567"));
+        var (_, early) = await Svc.RegisterResend(started!.PendingId);
+        Assert.Equal(429, early!.Status);
+        Assert.True(early.RetryAfter > 0);
+        Assert.NotNull(await Svc.RegisterVerify(started.PendingId, "000000", "09121234567"));
         Assert.Null(await Svc.RegisterVerify(started.PendingId, await Code("09121234567"), "09121234567"));
         Assert.True(Svc.SignedIn);
         Assert.NotNull(Notify.Token());
