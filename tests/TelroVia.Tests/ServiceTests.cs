@@ -102,5 +102,11 @@ public class ServiceTests : AppFixture
         var prefs = JsonFile.Read(Paths.Prefs);
         Assert.False(Notify.ReadPrefs(prefs).prefOn);
         Assert.True(new AppService().Prefs.Autoconnect);
+
+        Svc.Prefs.Language = "en";
+        TelroVia.Ui.L.Load(Svc.Prefs.Language);
+        try { Assert.Equal("Settings", TelroVia.Ui.L.T("تنظیمات")); }
+        finally { TelroVia.Ui.L.Load("fa"); }
+        Assert.Equal("تنظیمات", TelroVia.Ui.L.T("تنظیمات"));
     }
 }
