@@ -26,7 +26,9 @@ public abstract class AppFixture : IDisposable
         Svc.Log.Dispose();
         Stub.DisposeAsync().AsTask().Wait();
         Http.Dispose();
-        Directory.Delete(Root, true);
+        // Background work the service started (a location test, a log line) may still be writing.
+        try { Directory.Delete(Root, true); }
+        catch (IOException) { }
     }
 
     protected async Task<string> Code(string to) =>
