@@ -66,6 +66,14 @@ public class AccountTests : AppFixture
         Assert.Null(await Svc.RemovePhoto());
         Assert.Null(Svc.PhotoNow());
 
+        // The home internet for DNS: registered while the trial runs, refused once it has ended.
+        var (dns, dnsErr) = await Svc.AddDnsIp();
+        Assert.Null(dnsErr);
+        Assert.Single(dns.Ips);
+        await StubPost("/_stub/users/09121234567", new { trialEnds = "2020-01-01T00:00:00Z" });
+        Assert.Null((await Svc.RemoveDnsIp(dns.Ips[0])).Error);
+        Assert.NotNull((await Svc.AddDnsIp()).Error);
+
         Assert.Null(await Svc.RemoveDevice(me.Id));
         Assert.Equal(401, (await Svc.Devices()).Item2!.Status);
     }
