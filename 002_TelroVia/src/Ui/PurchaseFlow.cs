@@ -67,7 +67,7 @@ public sealed class PurchaseFlow
             _w.ModalOk.IsEnabled = false;
             consent.Changed += () => _w.ModalOk.IsEnabled = consent.CanPay;
             if (terms == null) _w.ModalOk.IsEnabled = true;
-            ((ContentControl)((StackPanel)_w.ModalCard.Child).Children[3]).Content = box;
+            _w.ModalExtra.Content = box;
             var ok = await ask;
             _w.ModalOk.IsEnabled = true;
             if (!ok) return;
