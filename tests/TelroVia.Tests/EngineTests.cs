@@ -20,6 +20,7 @@ public class EngineTests : AppFixture
         Assert.True(s.SignedIn);
         Assert.False(s.Admin);
         Assert.Contains(s.Servers, c => c.Auto);
+        Assert.Empty(s.Announcements);
         Svc.Shutdown();
     }
 

@@ -35,7 +35,7 @@ public sealed class Icon : Control
         ["user"] = '\uE77B', ["users"] = '\uE716', ["video"] = '\uE714', ["x"] = '\uE711', ["zap"] = '\uE945', ["gem"] = '\uE734',
         ["phone"] = '\uE8EA', ["wifi"] = '\uE701', ["smartphone"] = '\uE8EA', ["brand-windows"] = '\uE782', ["brand-xbox"] = '\uE7FC',
         ["brand-playstation"] = '\uE7FC', ["brand-switch"] = '\uE7FC', ["brand-android"] = '\uE8EA', ["brand-apple"] = '\uE8EA',
-        ["menu"] = '\uE700', ["chevron-left"] = '\uE76B', ["chevron-right"] = '\uE76C', ["globe"] = '\uE774',
+        ["menu"] = '\uE700', ["chevron-left"] = '\uE76B', ["chevron-right"] = '\uE76C', ["globe"] = '\uE774', ["cable"] = '\uE839',
     };
 
     public Icon() { Width = Height = 16; Focusable = false; IsTabStop = false; }

@@ -46,7 +46,6 @@ public sealed partial class AppService
         Admin = WinNet.IsAdmin();
         // Engine is created first because Prefs and StartVersion both go through it.
         Engine = new Engine(Log.Write);
-        MultiLink.Log = Log.Write;
         Hotspot = new HotspotShare(Log.Write, () => "172.19.0.2");
         Cable = new CableShare(Log.Write, () => "172.19.0.2");
         Cable.Ports();

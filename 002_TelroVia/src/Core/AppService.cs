@@ -85,7 +85,7 @@ public sealed partial class AppService
     private DateTime _accountAt;
     private DateTime _serversAt;
     private DateTime _announcementsAt;
-    private volatile IReadOnlyList<AnnouncementInfo>? _announcements;
+    private volatile IReadOnlyList<AnnouncementInfo> _announcements = Array.Empty<AnnouncementInfo>();
     private readonly SemaphoreSlim _announcementsLock = new(1, 1);
     private readonly ProblemReporter _problems;
     private readonly MatchReporter _matchReports;
@@ -811,24 +811,22 @@ public sealed partial class AppService
         }
     }
 
-    public sealed record NameSent(bool Sent, string? Error = null, string? Field = null);
-
     /// <summary>Sends the blocked account's corrected name with the block's rename token; the
     /// block the site answers with (now holding the pending name) replaces the shown one.</summary>
-    public async Task<NameSent> SendBlockedName(string first, string last)
+    public async Task<NameResult> SendBlockedName(string first, string last)
     {
-        if (AccountBlock.Check(first, last) is { } bad) return new NameSent(false, bad.Item2, bad.Item1);
+        if (AccountBlock.Check(first, last) is { } bad) return new NameResult(false, bad.Item2, bad.Item1);
         string? token;
         lock (_blockLock) token = _block?.RenameToken;
-        if (token == null) return new NameSent(false, L.T("این درخواست دیگر معتبر نیست؛ دوباره وارد شو"));
+        if (token == null) return new NameResult(false, L.T("این درخواست دیگر معتبر نیست؛ دوباره وارد شو"));
         try
         {
             var now = await Api.BlockedName(token, first, last).ConfigureAwait(false);
             lock (_blockLock) if (_block != null) _block = AccountBlock.Keep(now, _block);
             Log.Write("نام تازه برای بررسی مسدودی فرستاده شد");
-            return new NameSent(true);
+            return new NameResult(true);
         }
-        catch (ApiException ex) { return new NameSent(false, ex.Message, ex.Field); }
+        catch (ApiException ex) { return new NameResult(false, ex.Message, ex.Field); }
     }
 
     public async Task<NameChange> ChangeName(string first, string last)

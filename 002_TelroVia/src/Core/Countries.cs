@@ -1,5 +1,5 @@
 /*
- * Country codes of server locations: the two-letter upper-case form and the Persian name.
+ * Country codes of server locations: the two-letter lower-case form and the Persian name.
  */
 using TelroVia.Ui;
 
@@ -7,15 +7,15 @@ namespace TelroVia.Core;
 
 public static class Countries
 {
-    /// <summary>Two ASCII letters in upper case, or null.</summary>
+    /// <summary>Two ASCII letters in lower case, or null.</summary>
     public static string? Normalize(string? code) =>
-        code?.Trim() is { Length: 2 } c && c.All(char.IsAsciiLetter) ? c.ToUpperInvariant() : null;
+        code?.Trim() is { Length: 2 } c && c.All(char.IsAsciiLetter) ? c.ToLowerInvariant() : null;
 
     public static string? NameOf(string? code) => Normalize(code) switch
     {
-        "DE" => L.T("آلمان"), "NL" => L.T("هلند"), "FR" => L.T("فرانسه"), "GB" => L.T("انگلیس"),
-        "TR" => L.T("ترکیه"), "AE" => L.T("امارات"), "SE" => L.T("سوئد"), "FI" => L.T("فنلاند"),
-        "US" => L.T("آمریکا"), "IR" => L.T("ایران"), "AM" => L.T("ارمنستان"), "QA" => L.T("قطر"),
+        "de" => L.T("آلمان"), "nl" => L.T("هلند"), "fr" => L.T("فرانسه"), "gb" => L.T("انگلیس"),
+        "tr" => L.T("ترکیه"), "ae" => L.T("امارات"), "se" => L.T("سوئد"), "fi" => L.T("فنلاند"),
+        "us" => L.T("آمریکا"), "ir" => L.T("ایران"), "am" => L.T("ارمنستان"), "qa" => L.T("قطر"),
         _ => null,
     };
 }

@@ -1957,15 +1957,15 @@ public sealed partial class Engine
     {
         var uplink = Uplink ?? FindUplink();
         if (GamePing(uplink?.Src) is (var g, var gIp))
-            return new PingResult(g, false, Now(), Lost: null, Jitter: null, TcpIp: gIp);
-        return new PingResult(WinNet.PingStats(DirectPingFallback, 5, uplink?.Src).Avg, false, Now(), Lost: null, Jitter: null, TcpIp: DirectPingFallback);
+            return new PingResult(g, false, Now(), Target: gIp);
+        return new PingResult(WinNet.PingStats(DirectPingFallback, 5, uplink?.Src).Avg, false, Now(), Target: DirectPingFallback);
     }
 
     public PingResult PingGate(string host, int port)
     {
         var u = Uplink ?? WinNet.FallbackUplink();
         var ip = GateNet.ResolveIPv4(host, u, 4000);
-        return new PingResult(ip == null ? null : WinNet.ProbeStats(() => WinNet.TcpPing(ip, port, u?.Src, 2), 5).Avg, false, Now(), Lost: null, Jitter: null);
+        return new PingResult(ip == null ? null : WinNet.ProbeStats(() => WinNet.TcpPing(ip, port, u?.Src, 2), 5).Avg, false, Now());
     }
 
     public PingResult PingTest(string serverIp)
@@ -1977,11 +1977,11 @@ public sealed partial class Engine
         {
             // A recent game server through the tunnel; otherwise the tunnel gateway.
             if (GamePing(ClientIp) is (var g, var gIp))
-                return new PingResult(g, true, Now(), Lost: null, Jitter: null, TcpIp: gIp);
-            return new PingResult(WinNet.PingStats(TunGw, 5, ClientIp).Avg, true, Now(), Lost: null, Jitter: null);
+                return new PingResult(g, true, Now(), Target: gIp);
+            return new PingResult(WinNet.PingStats(TunGw, 5, ClientIp).Avg, true, Now());
         }
         var ul = Uplink ?? WinNet.FallbackUplink();
-        return new PingResult(WinNet.PingStats(serverIp, 5, ul?.Src).Avg, false, Now(), Lost: null, Jitter: null);
+        return new PingResult(WinNet.PingStats(serverIp, 5, ul?.Src).Avg, false, Now());
     }
 
     /// <summary>Number of running game processes and their TCP connections that bypass the tunnel.</summary>

@@ -4,7 +4,7 @@
 namespace TelroVia.Core;
 
 public sealed record PingResult(double? Ms, bool Tunnel, long Ts, double? Down = null, double? Up = null,
-    string? Target = null, bool? SpeedTunnel = null, double? Lost = null, double? Jitter = null, string? TcpIp = null)
+    string? Target = null, bool? SpeedTunnel = null)
 {
     public bool SpeedThroughTunnel => SpeedTunnel ?? Tunnel;
 }

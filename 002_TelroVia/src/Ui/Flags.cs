@@ -21,7 +21,7 @@ public static class Flags
         lock (Cache)
         {
             if (Cache.TryGetValue(cc, out var done)) return done;
-            var text = new FormattedText(cc, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI Semibold"), 11, Brushes.White, 1);
+            var text = new FormattedText(cc.ToUpperInvariant(), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI Semibold"), 11, Brushes.White, 1);
             var g = new DrawingGroup();
             using (var dc = g.Open())
             {

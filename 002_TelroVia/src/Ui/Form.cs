@@ -11,12 +11,13 @@ namespace TelroVia.Ui;
 
 public static class Form
 {
-    /// <summary>A text box; ltr for numbers, addresses and codes; grow for several lines.</summary>
+    /// <summary>A one-line text box (Enter stays with the caller); ltr for numbers, addresses and codes;
+    /// grow stretches it across its row.</summary>
     public static TextBox Field(bool ltr = false, bool grow = false, bool singleLine = false)
     {
         var t = new TextBox { Style = Build.StyleOf("Field") };
         if (ltr) { t.FlowDirection = FlowDirection.LeftToRight; t.TextAlignment = TextAlignment.Left; }
-        if (grow && !singleLine) { t.AcceptsReturn = true; t.TextWrapping = TextWrapping.Wrap; t.MinHeight = 90; t.VerticalContentAlignment = VerticalAlignment.Top; }
+        if (grow) t.HorizontalAlignment = HorizontalAlignment.Stretch;
         return t;
     }
 

@@ -115,7 +115,7 @@ public sealed class TwoInternetsView : UserControl, IView
         head.Children.Add(row);
         head.Children.Add(new TextBlock { Text = TwoNetGuide.Intro, Style = StyleOf("RowSub"), TextWrapping = TextWrapping.Wrap, LineHeight = 23, Margin = new Thickness(0, 8, 0, 0) });
         // The state chip appears only when some combined-connection state exists.
-        if (m.State != MultiLink.State.None) head.Children.Add(StateChip(m));
+        if (m.State != MultiLink.State.Off) head.Children.Add(StateChip(m));
         var mode = TwoNetCard.GuideLine(m);
         // GuideLine can return null, in which case no mode line is added.
         if (mode != null)
@@ -178,8 +178,8 @@ public sealed class TwoInternetsView : UserControl, IView
             // Badges require a non-Nothing state. A card whose IfIndex equals MainIfIndex gets the
             // accent main badge; one matching SecondIfIndex gets the second badge, shown as live
             // when the state is On and as warn otherwise.
-            var isMain = m.State != MultiLink.State.None && m.MainIfIndex == c.IfIndex;
-            var isSecond = m.State != MultiLink.State.None && m.SecondIfIndex == c.IfIndex;
+            var isMain = m.State != MultiLink.State.Off && m.MainIfIndex == c.IfIndex;
+            var isSecond = m.State != MultiLink.State.Off && m.SecondIfIndex == c.IfIndex;
             var badge = isMain ? TwoNetGuide.Main : isSecond ? TwoNetGuide.Second : null;
             var badgeKind = badge == null ? "" : isMain ? "accent" : m.State == MultiLink.State.On ? "live" : "warn";
             // Any unrecognised kind falls back to the globe icon.
@@ -195,7 +195,7 @@ public sealed class TwoInternetsView : UserControl, IView
         // خط تشخیصی پایین همان بخش.
         var line = cards.Count == 0 ? TwoNetGuide.SeenNone
             : cards.Count == 1 ? TwoNetGuide.SeenOne
-            : m.State == MultiLink.State.None ? TwoNetGuide.SeenWhenOff
+            : m.State == MultiLink.State.Off ? TwoNetGuide.SeenWhenOff
             : null;
         // Zero cards gives SeenNone and one card gives SeenOne, both in Warn. Two or more cards
         // with no combined state gives SeenWhenOff in Muted. Otherwise there is no line, and a
