@@ -93,4 +93,14 @@ public class AccountTests : AppFixture
         Assert.True((await Svc.SendBlockedName("رضا", "کریمی")).Sent);
         Assert.Equal("کریمی", Svc.Block!.Pending!.LastName);
     }
+
+    [Fact]
+    public async Task BlockDuringTheSession_StaysThroughRepliesWithoutAToken()
+    {
+        await Register();
+        await StubPost("/_stub/users/09121234567", new { block = new { message = "نامت را درست کن", nameBlock = true } });
+        Assert.Equal(403, (await Svc.Devices()).Item2!.Status);
+        Assert.True((await Svc.SendBlockedName("رضا", "کریمی")).Sent);
+        Assert.Equal("کریمی", Svc.Block!.Pending!.LastName);
+    }
 }

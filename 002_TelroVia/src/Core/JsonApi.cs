@@ -60,7 +60,7 @@ public class JsonApi
             try { if (text.Length > 0) json = JsonNode.Parse(text); }
             catch (JsonException) when (!res.IsSuccessStatusCode) { }
             catch (JsonException) { throw new ApiException(502, "bad_response", L.T("پاسخ سایت ناقص بود؛ دوباره امتحان کن")); }
-            if (res.IsSuccessStatusCode) { Accepted?.Invoke(); return json; }
+            if (res.IsSuccessStatusCode) { if (token != null) Accepted?.Invoke(); return json; }
             var e = new ApiException((int)res.StatusCode, JsonFile.Str(json, "code") ?? "http_" + (int)res.StatusCode,
                 JsonFile.Str(json, "message") ?? L.T("سایت خطا داد؛ کمی بعد دوباره امتحان کن"), json);
             Blocked?.Invoke(e);
@@ -70,7 +70,7 @@ public class JsonApi
 
     /// <summary>Raised with every error reply the site sends, so a block shows wherever it comes from.</summary>
     public event Action<ApiException>? Blocked;
-    /// <summary>Raised with every successful reply.</summary>
+    /// <summary>Raised with every successful reply to a call made with a token.</summary>
     public event Action? Accepted;
 
     /// <summary>A site path made absolute against the base URL's host; an absolute address is
