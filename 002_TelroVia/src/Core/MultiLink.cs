@@ -72,7 +72,7 @@ public static partial class MultiLink
     public static Action<string>? Log { get; set; }
 
     /// <summary>Adapters that are virtual, tunnels or loopback and never count as an internet.</summary>
-    private static readonly Regex Virtual = new(
+    internal static readonly Regex Virtual = new(
         @"Hyper-V|vEthernet|VMware|VirtualBox|TAP-|Wintun|WireGuard|AmneziaWG|TelroVia|eBooster|sing-box"
         + @"|FlClash|Clash|Meta|Loopback|Bluetooth|Teredo|ISATAP|Npcap|Tunnel|ZeroTier|Tailscale|OpenVPN|Kernel Debug",
         RegexOptions.IgnoreCase);

@@ -41,19 +41,21 @@ public sealed class Tweaks
             Qos(want ? LineQos.HoldScript(1_000_000L) : LineQos.ReleaseScript(),
                 want ? "وسط مسابقه: آپلود برنامه\u200Cهای دیگر مهار شد" : "مهار آپلود برداشته شد"); }
     }
-    /// <summary>The watchdog's tick: the line treatment, and on Wi-Fi the power and scan changes for a match
-    /// (scans go off once it has run WifiGuardAfter minutes); both come back when the match ends.</summary>
+    /// <summary>The watchdog's tick: the line treatment, and on Wi-Fi with the Wi-Fi guard switch on the power and scan
+    /// changes for a match (scans go off once it has run WifiGuardAfter minutes); both come back when the match ends
+    /// or the switch goes off.</summary>
     public void Tick()
     {
         var now = DateTime.UtcNow;
         var live = _e.Recorder?.Live ?? LiveInfo.Idle;
         LineTick(_e.State.Up, live.Active, now);
-        if (live.Active && _e.Uplink is { Wifi: true } u)
+        var guard = live.Active && _e.Prefs.WifiGuard;
+        if (guard && _e.Uplink is { Wifi: true } u)
         {
             if (!_powerOn) _powerOn = WifiPower.Apply(_log);
             if (_scanGuard == null && live.Elapsed >= WifiGuardAfter * 60) WifiScan(u.Alias, false);
         }
-        else if (!live.Active) { RestoreWifi(); if (_powerOn) RestoreWifiPower(); }
+        else if (!guard) { RestoreWifi(); if (_powerOn) RestoreWifiPower(); }
     }
     // Every QoS policy change is a PowerShell run, queued after the previous one and completed asynchronously;
     // its outcome is logged, errors included.

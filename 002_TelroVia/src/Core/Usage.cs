@@ -1,6 +1,7 @@
 /*
  * This computer's traffic today and this month, counted from the network adapters' byte counters
- * on each tick and kept in Data/usage.json across runs.
+ * (the tunnels' and virtual adapters' left out, as MultiLink leaves them) on each tick and kept
+ * in Data/usage.json across runs.
  */
 using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
@@ -36,7 +37,8 @@ public sealed class Usage
         try
         {
             foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
-                if (n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                if (n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                    && !MultiLink.Virtual.IsMatch(n.Description) && !MultiLink.Virtual.IsMatch(n.Name))
                 { var s = n.GetIPStatistics(); rx += s.BytesReceived; tx += s.BytesSent; }
         }
         catch (NetworkInformationException) { return; }
