@@ -106,6 +106,7 @@ public static class Routes {
         On("GET", C + "/account", c => { var (u, d) = c.Auth(); return st.Account(u, d, c.Site); });
         On("POST", C + "/account/name", c => {
             var u = c.User;
+            if (u.NameWarning is null) throw new Fail(403, "name_change_closed", "تغییر نام فقط با هشدار نام باز است");
             var (first, last) = (Name(c, "firstName"), Name(c, "lastName"));
             (u.First, u.Last, u.NameWarning) = (first, last, null);
             return new JsonObject { ["user"] = new JsonObject { ["firstName"] = u.First, ["lastName"] = u.Last } };
@@ -166,7 +167,8 @@ public static class Routes {
             var u = c.User;
             var q = Quote(st, u, PlanOf(st, c.Str("planId")), c.Str("code"));
             var version = st.Terms["terms"]!["version"]!.GetValue<int>();
-            if (c.Body?["termsVersion"] is not JsonValue tv || !tv.TryGetValue<int>(out var v) || v != version)
+            // A client that could not load the terms sends no version; only a given, stale one is refused.
+            if (c.Body?["termsVersion"] is JsonValue tv && (!tv.TryGetValue<int>(out var v) || v != version))
                 throw new Fail(409, "terms_required", "اول قوانین تازه را بخوان و بپذیر", "terms", new JsonObject { ["termsVersion"] = version });
             var pay = new Payment(Guid.NewGuid().ToString("N"), u.Id, q["planId"]!.GetValue<string>(), q["planName"]!.GetValue<string>(),
                 q["totalToman"]!.GetValue<long>(), DateTime.UtcNow);
@@ -202,6 +204,7 @@ public static class Routes {
             var s = st.Servers.FirstOrDefault(x => x.Id == c.Id()) ?? throw new Fail(404, "not_found", "این سرور دیگر نیست");
             if (st.Locations.FirstOrDefault(l => l.Servers.Contains(s.Id)) is { MinTier: { } tier }) Locked(tier);
             Refuse(st, u);
+            if (!s.Online) throw new Fail(503, "server_offline", "این سرور الان در دسترس نیست");
             return st.Config(s, PublicKey(c), null);
         });
         On("POST", C + "/locations/{id}/configs", c => {
@@ -211,7 +214,7 @@ public static class Routes {
             Refuse(st, u);
             var key = PublicKey(c);
             var up = st.Servers.Where(s => l.Servers.Contains(s.Id) && s.Online).ToList();
-            if (up.Count == 0) throw new Fail(503, "no_server", "سرورهای این لوکیشن الان در دسترس نیستند");
+            if (up.Count == 0) throw new Fail(503, "server_offline", "سرورهای این لوکیشن الان در دسترس نیستند");
             return new JsonObject { ["configs"] = new JsonArray([.. up.Select((s, i) => (JsonNode)st.Config(s, key, i == 0 ? "primary" : "backup"))]),
                 ["primaryRetrySeconds"] = 300 };
         });
@@ -458,6 +461,17 @@ public static class Routes {
             return Latest();
         });
         On("GET", "/_stub/reports", c => st.Reports.DeepClone());
+
+        // ---- the speed test's two endpoints (the client's SpeedBase points here): N bytes down, a body read up ----
+        app.MapGet("/__down", (long bytes) => Results.Stream(async s => {
+            var block = new byte[64 * 1024];
+            for (var left = bytes; left > 0; left -= block.Length) await s.WriteAsync(block.AsMemory(0, (int)Math.Min(left, block.Length)));
+        }, "application/octet-stream"));
+        app.MapPost("/__up", async (HttpRequest r) => {
+            var (block, read, n) = (new byte[64 * 1024], 0L, 0);
+            while ((n = await r.Body.ReadAsync(block)) > 0) read += n;
+            return Results.Text(new JsonObject { ["bytes"] = read }.ToJsonString(), "application/json");
+        });
     }
 
     static JsonObject Session(Ctx c, User u) {
@@ -487,11 +501,8 @@ public static class Routes {
         return s;
     }
 
-    static string Phone(string? raw) {
-        var p = Store.Norm(raw ?? "");
-        if (p.StartsWith("+98")) p = "0" + p[3..]; else if (p.StartsWith("98") && p.Length == 12) p = "0" + p[2..];
-        return Regex.IsMatch(p, @"^09\d{9}$") ? p : throw new Fail(422, "invalid_phone", "شمارهٔ موبایل را درست بنویس (مثل ۰۹۱۲۱۲۳۴۵۶۷)", "phone");
-    }
+    static string Phone(string? raw) =>
+        Store.Mobile(raw ?? "") ?? throw new Fail(422, "invalid_phone", "شمارهٔ موبایل را درست بنویس (مثل ۰۹۱۲۱۲۳۴۵۶۷)", "phone");
 
     static string Email(string? raw) {
         var e = (raw ?? "").Trim().ToLowerInvariant();
@@ -526,7 +537,7 @@ public static class Routes {
         int codePct = 0;
         if (!string.IsNullOrWhiteSpace(code) && !st.DiscountCodes.TryGetValue(code.Trim(), out codePct))
             throw new Fail(422, "bad_code", "کد تخفیف معتبر نیست", "code");
-        int invite = u.ReferredBy is not null && !st.Payments.Any(x => x.UserId == u.Id && x.Status == "paid") ? Store.InvitePercent : 0;
+        int invite = u.ReferredBy is not null ? Store.InvitePercent : 0;
         long list = p.Price, planOff = list * p.Discount / 100, inviteOff = (list - planOff) * invite / 100,
             codeOff = (list - planOff - inviteOff) * codePct / 100, sub = list - planOff - inviteOff - codeOff, vat = sub * Store.VatPercent / 100;
         return new JsonObject {

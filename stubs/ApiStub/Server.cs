@@ -1,5 +1,7 @@
 /*
- * Stand-in for the client's API server, which can't be had; in-memory; loopback only.
+ * Stand-in for the client's API server, which can't be had; in-memory; loopback only. It also answers
+ * the speed test's GET /__down?bytes=N (N bytes) and POST /__up (reads the body), which the client's
+ * SpeedBase build property points at it. Its servers and gates sit on 127.0.0.x, so pings measure here.
  *
  * Start:  dotnet run --project stubs/ApiStub -- --urls http://127.0.0.1:5080
  * In a test: using var app = ApiStub.Server.Start("http://127.0.0.1:0"); var baseUrl = ApiStub.Server.BaseUrl(app);

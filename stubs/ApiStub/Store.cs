@@ -5,6 +5,7 @@
  * reply is built from the state as the calls have left it. Images are drawn here as small PNGs.
  */
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -55,7 +56,8 @@ public sealed record Srv(string Id, string Name, string Location, string Cc, str
 public sealed record Loc(string Id, string Name, string Cc, string[] Servers, string? MinTier, bool Auto);
 public sealed record Plan(string Id, string Slug, string Name, string Tier, long Price, long Bytes, int Days, int Discount, string Color,
     bool Unlimited, string Description);
-public sealed record Payment(string Id, string UserId, string PlanId, string PlanName, long Amount, DateTime At) { public string Status = "pending"; }
+/// <summary>A payment stays pending: billing through the stand-in never answers paid.</summary>
+public sealed record Payment(string Id, string UserId, string PlanId, string PlanName, long Amount, DateTime At) { public string Status => "pending"; }
 public sealed record GameReq(string Id, string UserId, string Name, DateTime At) { public string Status = "new"; }
 
 public sealed class Store {
@@ -89,8 +91,8 @@ public sealed class Store {
 
     public Store() {
         foreach (var (id, name, loc, cc, host) in new[] {
-                ("de-1", "Frankfurt 1", "Germany", "DE", "192.0.2.11"), ("de-2", "Frankfurt 2", "Germany", "DE", "192.0.2.12"),
-                ("tr-1", "Istanbul 1", "Turkey", "TR", "192.0.2.21"), ("ae-1", "Dubai 1", "UAE", "AE", "192.0.2.31") })
+                ("de-1", "Frankfurt 1", "Germany", "DE", "127.0.0.11"), ("de-2", "Frankfurt 2", "Germany", "DE", "127.0.0.12"),
+                ("tr-1", "Istanbul 1", "Turkey", "TR", "127.0.0.21"), ("ae-1", "Dubai 1", "UAE", "AE", "127.0.0.31") })
             Servers.Add(new Srv(id, name, loc, cc, host, Key()));
         Locations.Add(new Loc("loc-de", "آلمان", "DE", ["de-1", "de-2"], null, true));
         Locations.Add(new Loc("loc-tr", "ترکیه", "TR", ["tr-1"], null, true));
@@ -115,15 +117,14 @@ public sealed class Store {
              {"id":"cod","name":"Call of Duty","windows":["cod.exe"],"android":["com.activision.callofduty.shooter"],"domains":["*.callofduty.com"]}]
             """)!;
         Gates = (JsonArray)JsonNode.Parse("""
-            [{"id":"g-de","kind":"gate","name":"دروازهٔ آلمان","countryCode":"DE","outbound":{"type":"vless","server":"192.0.2.41","server_port":443}},
-             {"id":"dl-1","kind":"download","countryCode":"DE","outbound":{"type":"vmess","server":"192.0.2.42","server_port":8443}}]
+            [{"id":"g-de","kind":"gate","name":"دروازهٔ آلمان","countryCode":"DE","outbound":{"type":"vless","server":"127.0.0.41","server_port":443}},
+             {"id":"dl-1","kind":"download","countryCode":"DE","outbound":{"type":"vmess","server":"127.0.0.42","server_port":8443}}]
             """)!;
-        HealthTargets = (JsonArray)JsonNode.Parse("""
-            [{"key":"de-1","name":"Frankfurt 1","host":"192.0.2.11","tcp":[443,27016]},{"key":"tr-1","name":"Istanbul 1","host":"192.0.2.21","tcp":[443]}]
-            """)!;
+        HealthTargets = [.. Servers.Select(s => (JsonNode)new JsonObject { ["key"] = s.Id, ["name"] = s.Name, ["host"] = s.Host, ["tcp"] = new JsonArray(443, 27016) })];
         Auto = JsonNode.Parse("""
-            {"policy":2,"download":{"enabled":true,"startKbps":3000,"startSeconds":20,"quietKbps":200,"quietSeconds":30},"game":{"kinds":["location","gate"]},"dns":{"servers":["198.51.100.53"]}}
+            {"policy":2,"download":{"enabled":true,"startKbps":3000,"startSeconds":20,"quietKbps":200,"quietSeconds":30},"game":{"kinds":["location","gate"]}}
             """)!.AsObject();
+        Auto["dns"] = new JsonObject { ["servers"] = DnsServers.DeepClone() };
         Terms = JsonNode.Parse("""
             {"terms":{"version":2,"updated":"1404-07-01","sections":[
               {"id":"use","title":"استفاده از سرویس","paragraphs":["سرویس فقط برای بهبود اتصال بازی است.","هر حساب برای استفادهٔ شخصی است."]},
@@ -146,8 +147,11 @@ public sealed class Store {
     public static string Norm(string s) => string.Concat(s.Trim().Select(c => c is >= '۰' and <= '۹' ? (char)('0' + c - '۰') : c is >= '٠' and <= '٩' ? (char)('0' + c - '٠') : c))
         .Replace(" ", "");
 
+    /// <summary>A mobile number in the forms the client accepts (0098…, +98…, 98…, 09… or ten digits from 9) as 09…, else null.</summary>
+    public static string? Mobile(string s) => Regex.Match(Norm(s), @"^(?:\+98|0098|98|0)?(9\d{9})$") is { Success: true } m ? "0" + m.Groups[1].Value : null;
+
     public User? Find(string identifier) {
-        var id = Norm(identifier);
+        var id = Mobile(identifier) ?? Norm(identifier);
         return Users.Values.FirstOrDefault(u => u.Phone == id || u.Email != null && string.Equals(u.Email, id, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -207,7 +211,7 @@ public sealed class Store {
         ["device"] = d is null ? null : new JsonObject { ["id"] = d.Id, ["name"] = d.Name },
         ["links"] = new JsonObject { ["dashboard"] = site + "/dashboard", ["register"] = site + "/register", ["forgot"] = site + "/forgot-password" },
         ["email"] = u.Email,
-        ["subscription"] = new JsonObject { ["active"] = false, ["subscriber"] = Payments.Any(p => p.UserId == u.Id && p.Status == "paid"), ["planTier"] = null, ["planName"] = null, ["expiresAt"] = null },
+        ["subscription"] = new JsonObject { ["active"] = false, ["subscriber"] = false, ["planTier"] = null, ["planName"] = null, ["expiresAt"] = null },
         ["referral"] = new JsonObject { ["code"] = u.RefCode, ["url"] = site + "/r/" + u.RefCode, ["percent"] = InvitePercent, ["invited"] = u.Invited, ["discounts"] = 0 },
         ["avatar"] = u.AvatarVersion is { } v ? new JsonObject { ["version"] = v } : null,
         ["health"] = u.HealthTester ? new JsonObject { ["pending"] = u.HealthDone == HealthRun ? null : HealthRun } : null,

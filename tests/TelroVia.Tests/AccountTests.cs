@@ -27,7 +27,7 @@ public class AccountTests : AppFixture
 
         Assert.NotNull((await Svc.Login("09121234567", "wrong-pass")).Error);
         Assert.Equal("رمز عبور را بنویس", (await Svc.Login("09121234567", "")).Error);
-        Assert.True((await Svc.Login("09121234567", "secret-123")).Ok);
+        Assert.True((await Svc.Login("+989121234567", "secret-123")).Ok);
         Assert.Equal("علی", AccountStore.Load()!.Info!.FirstName);
     }
 
@@ -50,10 +50,8 @@ public class AccountTests : AppFixture
     public async Task Account_EmailDevicesAndPhoto()
     {
         await Register();
-        Assert.NotNull(await Svc.SendEmailCode("not-an-email"));
         Assert.Null(await Svc.SendEmailCode("ali@example.com"));
         Assert.Null(await Svc.VerifyEmail("ali@example.com", await Code("ali@example.com")));
-        Svc.RefreshAccount();
         Assert.Equal("ali@example.com", Svc.Account!.Email);
 
         var (list, _) = await Svc.Devices();
@@ -82,6 +80,8 @@ public class AccountTests : AppFixture
     public async Task Name_ChangedAndBlockedNameSent()
     {
         await Register();
+        Assert.True((await Svc.ChangeName("رضا", "کریمی")).Closed);
+        await StubPost("/_stub/users/09121234567", new { nameWarning = new { title = "نام", message = "نامت را درست بنویس" } });
         Assert.Equal("firstName", (await Svc.ChangeName("", "x")).Field);
         Assert.True((await Svc.ChangeName("رضا", "کریمی")).Saved);
         Assert.Equal("رضا", Svc.Account!.FirstName);

@@ -42,10 +42,10 @@ public abstract class AppFixture : IDisposable
     }
 
     /// <summary>Registers a user through the app and leaves it signed in.</summary>
-    protected async Task Register(string phone = "09121234567", string password = "secret-123")
+    protected async Task Register(string phone = "09121234567", string password = "secret-123", string? referral = null)
     {
         var (cap, _) = await Svc.Captcha();
-        var (started, err) = await Svc.RegisterStart(new SignUpForm("علی", "رضایی", phone, null, password, null),
+        var (started, err) = await Svc.RegisterStart(new SignUpForm("علی", "رضایی", phone, null, password, referral),
             cap!.Id, await Code("captcha:" + cap.Id));
         Assert.Null(err);
         Assert.Null(await Svc.RegisterVerify(started!.PendingId, await Code(phone), phone));

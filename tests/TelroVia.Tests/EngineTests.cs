@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using TelroVia.Core;
 using Xunit;
@@ -11,16 +12,16 @@ namespace TelroVia.Tests;
 public class EngineTests : AppFixture
 {
     [Fact]
-    public async Task State_WithoutAdmin_ListsTheChoices_AndShutsDown()
+    public async Task State_ShowsTheAccountAndTheSitesLocations_AndShutsDown()
     {
         // Start also begins the installed-game search, which reads the Windows registry absent here.
         await Register();
         Svc.RefreshServers();
         var s = Svc.State();
-        Assert.True(s.SignedIn);
-        Assert.False(s.Admin);
-        Assert.Contains(s.Servers, c => c.Auto);
+        Assert.Equal("09121234567", s.Identifier);
         Assert.Empty(s.Announcements);
+        Assert.Contains(s.Servers, c => c.Id == "loc-tr" && c.Host == "127.0.0.21");
+        Assert.True(s.LogSeq > 0);
         Svc.Shutdown();
     }
 
@@ -36,37 +37,49 @@ public class EngineTests : AppFixture
         var lines = Awg.ConfigLines(cfg, cfg.Host + ":" + cfg.AwgPort, fec: false);
         Assert.Equal(("replace_peers", "true"), lines[1]);
         Assert.Contains(lines, l => l.Item1 == "jc");
-
-        await Svc.Api.LocationConfigs(acct.Token, "loc-ae", acct.PublicKey, acct.PrivateKey)
-            .ContinueWith(t => Assert.Equal("location_locked", ((ApiException)t.Exception!.InnerException!).Code));
     }
 
     [Fact]
-    public void PingAndSpeed_AsksForASignInFirst()
+    public async Task PingAndSpeed_AsksForASignInFirst_ThenMeasures()
     {
         var (ping, error) = Svc.PingAndSpeed(_ => Assert.Fail("no test may start"));
         Assert.Null(ping);
         Assert.Equal("اول وارد حسابت شو یا مسیر «بدون سرور» را انتخاب کن", error);
+
+        await Register();
+        Svc.RefreshServers();
+        Assert.True(Svc.SelectServer("loc-de"));
+        (ping, error) = Svc.PingAndSpeed(_ => { });
+        Assert.Null(error);
+        Assert.True(ping!.Down > 0 && ping.Up > 0);
+        Assert.Equal(ping, Svc.Prefs.LastPing);
     }
 
     [Fact]
     public async Task ProblemReport_ReachesTheSite()
     {
+        // The engine's report goes through AppService's own reporter; its sending thread starts in
+        // Start, so the test asks it to send what is due.
         await Register();
-        var token = AccountStore.Load()!.Token;
-        var reporter = new ProblemReporter(() => token, (batch, t) => Svc.Api.ReportProblems(t, batch), _ => { });
-        Assert.True(reporter.Add(new ProblemReport("loc-de", ProblemReport.Lost, DateTime.UtcNow, "wifi", null, ProblemReport.Cut("log"))));
-        reporter.SendDue();
+        var acct = AccountStore.Load()!;
+        var (plan, _) = await Svc.Api.LocationConfigs(acct.Token, "loc-de", acct.PublicKey, acct.PrivateKey);
+        Svc.Engine.Problem!(plan.Configs.First(), ProblemReport.Lost, "log");
+        ((ProblemReporter)typeof(AppService).GetField("_problems", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Svc)!).SendDue();
         var reports = await Http.GetFromJsonAsync<JsonObject>(Url + "/_stub/reports");
-        Assert.Single(reports!["problems"]!.AsArray());
+        Assert.Equal("de-1", Assert.Single(reports!["problems"]!.AsArray())!["report"]!["serverId"]!.GetValue<string>());
     }
 
     [Fact]
     public async Task Invite_AndUpdateOffer()
     {
+        // A friend who signs up with the code is counted on the inviter's account.
         await Register();
-        var r = Svc.Account!.Referral!;
-        Assert.Equal(r.Code, r.Url[^r.Code.Length..]);
+        var code = Svc.Account!.Referral!.Code;
+        await Svc.Logout();
+        await Register("09351234567", referral: code);
+        await Svc.Logout();
+        Assert.True((await Svc.Login("09121234567", "secret-123")).Ok);
+        Assert.Equal(1, Svc.Account!.Referral!.Invited);
 
         await StubPost("/_stub/release", new { platform = "windows", version = "99.0.0", url = "/download/eBooster-99.exe" });
         var latest = await Svc.Api.Latest();

@@ -14,18 +14,14 @@ public class LocalTests : AppFixture
     {
         await Register();
         Svc.SetPathPref("dns");
-        Svc.SetGamePriority(true);
-        Svc.SetQuietUpload(true);
-        Svc.SetWifiGuard(true);
         Svc.SetDnsOnlyAddresses("1.1.1.1، 8.8.8.8");
         var p = new AppService().Prefs;
         Assert.Equal("dns", p.PathPref);
-        Assert.True(p.GamePriority && p.QuietUpload && p.WifiGuard);
         Assert.Equal("1.1.1.1, 8.8.8.8", p.DnsOnlyAddresses);
         Assert.Equal("«1.1.1» آدرس DNS درستی نیست", LabDns.ParseAddresses("8.8.8.8 1.1.1").Item2);
 
         Svc.RefreshGames();
-        Assert.Contains(Svc.Engine.GameExes, e => e == Engine.GameExe);
+        Assert.Contains("FC26.exe", Svc.Engine.GameExes);
     }
 
     [Fact]

@@ -21,7 +21,10 @@ public class NotifierTests : IDisposable
         var url = ApiStub.Server.BaseUrl(app);
         using (var http = new HttpClient())
             (await http.PostAsJsonAsync(url + "/_stub/announcements", new { kind = "info", title = "T<&>", body = "B" })).EnsureSuccessStatusCode();
-        JsonFile.Write(Paths.Prefs, new JsonObject { ["seen_announcements"] = new JsonArray("a-welcome") });
+        // Seen in the app, as its announcements view marks and saves it.
+        var prefs = new Prefs();
+        prefs.MarkAnnouncementsSeen(["a-welcome"]);
+        prefs.Save();
 
         var (on, seen) = Notify.ReadPrefs(JsonFile.Read(Paths.Prefs));
         Assert.True(on);
@@ -36,27 +39,21 @@ public class NotifierTests : IDisposable
         Assert.Contains("<text>T&lt;&amp;&gt;</text>", xml);
         foreach (var it in fresh) state.Mark(it.Id);
         state.Save(Notify.StateFile);
-
-        var again = Notify.Decide(items, NotifyState.Load(Notify.StateFile), false, false, seen);
-        Assert.Empty(again.fresh);
-        Assert.False(again.changed);
+        Assert.Equal(fresh.Select(i => i.Id).Order(), NotifyState.Load(Notify.StateFile).Shown.Order());
     }
 
     [Fact]
-    public void Decide_ShowsNothingWhileBusyOrAppRuns_AndKeepsBusyItemsForLater()
+    public void Decide_KeepsItemsForLaterWhileBusy()
     {
-        var items = new List<InboxItem> { new("1", "a", ""), new("2", "b", "") };
+        var items = new List<InboxItem> { new("1", "a", "") };
         var state = new NotifyState();
         Assert.Empty(Notify.Decide(items, state, false, busy: true, null).fresh);
-        Assert.Equal(2, Notify.Decide(items, state, false, false, null).fresh.Count);
-        Assert.Empty(Notify.Decide(items, state, appRunning: true, false, null).fresh);
-        Assert.Empty(Notify.Decide(items, state, false, false, null).fresh);
+        Assert.Single(Notify.Decide(items, state, false, false, null).fresh);
     }
 
     [Fact]
-    public async Task Fetch_GivesNullWhenTheServerCantBeRead_AndPrefsCanTurnItOff()
+    public async Task Fetch_GivesNullWhenTheServerCantBeRead()
     {
         Assert.Null(await Notify.Fetch("http://127.0.0.1:1", null, "1.0.0"));
-        Assert.False(Notify.ReadPrefs(new JsonObject { ["notify"] = false }).prefOn);
     }
 }

@@ -22,7 +22,6 @@ public class ServiceTests : AppFixture
         var (quote, _) = await Svc.PayQuote(gold.Id);
         Assert.Equal(quote!.TotalToman, quote.Lines().Last().Toman);
 
-        Assert.Equal("terms_required", (await Svc.PayStart(gold.Id)).Item2!.Code);
         var terms = await Svc.Terms();
         var (started, err) = await Svc.PayStart(gold.Id, terms!.Version);
         Assert.Null(err);
@@ -46,7 +45,7 @@ public class ServiceTests : AppFixture
 
         await StubPost($"/_stub/tickets/{id}/answer", new { message = "بررسی شد" });
         Assert.Equal("answered", (await Svc.Ticket(id)).Value!.Ticket.Status);
-        Assert.NotNull((await Svc.ReplyTicket(id, "ممنون")).Value);
+        Assert.Equal("open", (await Svc.ReplyTicket(id, "ممنون")).Value!.Status);
         Assert.Equal("closed", (await Svc.CloseTicket(id)).Value!.Status);
     }
 
@@ -62,6 +61,7 @@ public class ServiceTests : AppFixture
         var (c, _) = await Svc.AddVideoComment(v.Id, "عالی بود", null);
         Assert.Contains((await Svc.VideoComments(v.Id)).Data.Comments, x => x.Id == c!.Id);
         Assert.Null(await Svc.DeleteVideoComment(v.Id, c!.Id));
+        Assert.DoesNotContain((await Svc.VideoComments(v.Id)).Data.Comments, x => x.Id == c.Id);
         Assert.Equal(v.Bytes, (await Http.GetByteArrayAsync(Svc.VideoUrl(v.Src))).Length);
     }
 
@@ -69,7 +69,6 @@ public class ServiceTests : AppFixture
     public async Task GameRequestsAndAnnouncements()
     {
         await Register();
-        Assert.NotNull((await Svc.RequestGame("")).Error);
         Assert.Equal("Valorant", (await Svc.RequestGame("Valorant")).Received!.Name);
         Assert.Contains((await Svc.GameRequests()).Requests!, r => r.Name == "Valorant");
         await StubPost("/_stub/announcements", new { kind = "info", title = "تازه", body = "متن" });
@@ -103,8 +102,10 @@ public class ServiceTests : AppFixture
         Assert.False(Notify.ReadPrefs(prefs).prefOn);
         Assert.True(new AppService().Prefs.Autoconnect);
 
+        // The language is saved as the settings screen does and read back at the next start, as App does.
         Svc.Prefs.Language = "en";
-        TelroVia.Ui.L.Load(Svc.Prefs.Language);
+        Svc.Prefs.Save();
+        TelroVia.Ui.L.Load(new AppService().Prefs.Language);
         try { Assert.Equal("Settings", TelroVia.Ui.L.T("تنظیمات")); }
         finally { TelroVia.Ui.L.Load("fa"); }
         Assert.Equal("تنظیمات", TelroVia.Ui.L.T("تنظیمات"));

@@ -506,7 +506,7 @@ Get-NetNeighbor -AddressFamily IPv4 -ErrorAction SilentlyContinue | Where-Object
     private static readonly TimeSpan ReloadEvery = TimeSpan.FromMinutes(3);
     private static readonly TimeSpan VerifyEvery = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan InstalledFindAgain = TimeSpan.FromMinutes(10);
-    private static readonly string[] AlwaysAnswer = ["8.8.8.8", "1.1.1.1", "4.2.2.4"];
+    private static readonly string[] AlwaysAnswer = [ClientApi.Probe("8.8.8.8"), ClientApi.Probe("1.1.1.1"), ClientApi.Probe("4.2.2.4")];
     private static readonly TimeSpan NetBeforeEvery = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan VideosEvery = TimeSpan.FromMinutes(10);
 

@@ -29,13 +29,20 @@ public sealed partial class ClientApi : JsonApi
     public static string DefaultBase()
     {
         // assembly metadata stamped at build time; falls back to default for dev/private deploys.
-        var stamped = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
-            .FirstOrDefault(a => a.Key == "ApiBase")?.Value;
+        var stamped = Stamped("ApiBase");
         // A stamped value is used only if it holds non-whitespace text, and trailing slashes are
         // trimmed so that relative paths beginning with '/' join without a double slash.
         if (!string.IsNullOrWhiteSpace(stamped)) return stamped.TrimEnd('/');
         return "https://api.example";
     }
+
+    /// <summary>The value a build stamped into the assembly metadata under key, or null.</summary>
+    public static string? Stamped(string key) => System.Reflection.Assembly.GetExecutingAssembly()
+        .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        .FirstOrDefault(a => a.Key == key)?.Value is { } v && !string.IsNullOrWhiteSpace(v) ? v : null;
+
+    /// <summary>An address the code itself connects to or pings; a build's "ProbeAddress" points
+    /// them all at the address it names (127.0.0.1 for runs and tests on one machine).</summary>
+    public static string Probe(string address) => Stamped("ProbeAddress") ?? address;
 
 }

@@ -25,7 +25,7 @@ public sealed partial class Engine
     public const string GateMode = "gate";
     public const string GateDns = "1.1.1.1";
     /// <summary>Address pinged for the direct internet when no recent game server answers.</summary>
-    public const string DirectPingFallback = "1.1.1.1";
+    public static readonly string DirectPingFallback = ClientApi.Probe("1.1.1.1");
     public const int MatchPortMin = 5730, MatchPortMax = 5739;
     private const string NrptTag = "TelroVia";
     /// <summary>DNS address that clients of the shared network use; sing-box answers it.</summary>

@@ -83,7 +83,7 @@ public static partial class MultiLink
     /// <summary>Game servers that are reached over another address of their own from the second internet.</summary>
     public static readonly Dictionary<string, (string, int)> Relays = new()
     {
-        ["185.226.93.86"] = ("185.226.92.162", 27030),
+        ["185.226.93.86"] = (ClientApi.Probe("185.226.92.162"), 27030),
     };
 
     /// <summary>

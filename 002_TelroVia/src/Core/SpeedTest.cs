@@ -18,8 +18,10 @@ namespace TelroVia.Core;
 /// </summary>
 public static class SpeedTest
 {
-    private const string DownUrl = "https://speed.cloudflare.com/__down?bytes=25000000";
-    private const string UpUrl = "https://speed.cloudflare.com/__up";
+    /// <summary>The endpoints' site; a build's "SpeedBase" points it elsewhere.</summary>
+    private static readonly string Site = ClientApi.Stamped("SpeedBase")?.TrimEnd('/') ?? "https://speed.cloudflare.com";
+    private static readonly string DownUrl = Site + "/__down?bytes=25000000";
+    private static readonly string UpUrl = Site + "/__up";
     /// <summary>
     /// Number of concurrent streams in Measure, and also the per-server connection cap in Client,
     /// so each stream gets its own connection.
