@@ -142,9 +142,9 @@ public sealed partial class AppService
 		if (m == null) return (null, err ?? L.T("تست ناموفق بود"));
 		var ping = Engine.PingGate(gate.Host, gate.Port).Ms;
 		var r = new PingResult(ping, false, rid, m.Down, m.Up);
-		// Updates go out in the order ping, down-done, done; the first two hide Down and Up
-		// respectively, so those values appear step by step.
-		progress(new SpeedUpdate("ping", r with { Down = null }));
+		// Updates go out in the order ping, down-done, done; the first hides Down and Up, the
+		// second only Up, so those values appear step by step.
+		progress(new SpeedUpdate("ping", r with { Down = null, Up = null }));
 		progress(new SpeedUpdate("down-done", r with { Up = null }));
 		Log.Write($"تست دانلود سریع: پینگ {(ping is double p ? $"{ping} ms" : "بدون پاسخ")}، دانلود {(m.Down is double d1 ? $"{m.Down} Mbps" : "ناموفق")}، آپلود {(m.Up is double u1 ? $"{m.Up} Mbps" : "ناموفق")}");
 		Prefs.LastPing = r;
