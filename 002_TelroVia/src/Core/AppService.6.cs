@@ -293,7 +293,8 @@ public sealed partial class AppService
                 var backup = new LabDnsBackup(up.IfIndex, alias, keepManual, manualDns, planted);
                 // The file is written before the card is changed so a crash between the two still
                 // leaves a record for DnsOnlyRecover.
-                SaveDnsOnlyBackup(backup);
+                try { SaveDnsOnlyBackup(backup); }
+                catch (IOException) { return (false, L.T("تغییر DNS ناموفق بود")); }
                 if (WinNet.PowerShell(LabDns.SetScript(up.IfIndex, planted), 30).Code != 0)
                 {
                     // When the set script fails the backup is removed, so the next start does not
@@ -419,6 +420,7 @@ public sealed partial class AppService
         // touched.
         var b = LabDnsBackup.FromJson(Core.JsonFile.Read(DnsOnlyFile));
         if (b == null) { DeleteDnsOnlyBackup(); return; }
+        var done = false;
         try
         {
             var r = WinNet.PowerShell(LabDns.ReadScript(b.IfIndex), 30);
@@ -432,9 +434,11 @@ public sealed partial class AppService
                 Log.Write(set.Code == 0
                     ? "DNS کارت " + b.Alias + " که «فقط DNS» عوض کرده بود به حالت اول برگشت"
                     : "DNS کارت برگردانده نشد");
+                done = set.Code == 0;
             }
+            else done = read != null;
         }
-        finally { DeleteDnsOnlyBackup(); }
+        finally { if (done) DeleteDnsOnlyBackup(); }
     }
 
     /// <summary>
@@ -448,8 +452,8 @@ public sealed partial class AppService
     }
 
     /// <summary>
-    /// Creates the data folder if needed and writes UTF-8 without a byte order mark; an IOException
-    /// is swallowed, leaving no file.
+    /// Creates the data folder if needed and writes UTF-8 without a byte order mark; on an
+    /// IOException any partial file is removed and the exception is passed on.
     /// </summary>
     private static void SaveDnsOnlyBackup(LabDnsBackup b)
     {
@@ -458,7 +462,7 @@ public sealed partial class AppService
             Directory.CreateDirectory(Paths.Data);
             File.WriteAllText(DnsOnlyFile, b.ToJson().ToJsonString(), new UTF8Encoding(false));
         }
-        catch (IOException) { }
+        catch (IOException) { DeleteDnsOnlyBackup(); throw; }
     }
 
     private static void DeleteDnsOnlyBackup()
