@@ -195,7 +195,7 @@ Get-NetAdapter -Physical | Where-Object { $_.MediaType -eq '802.3' -and $_.Statu
         // The port scan is only asked for when sharing is wanted or something may need stopping;
         // otherwise the empty list yields no port and Decide returns None.
         var ports = want || _state.Phase != Phase.Off ? Ports() : Array.Empty<Port>();
-        var port = Pick(ports);
+        var port = ports.FirstOrDefault(p => p.Plugged) ?? ports.FirstOrDefault(p => p.Index == _startedPort) ?? Pick(ports);
 
         // A failure this process owns nothing from is cleared when the share is no longer wanted or there is no port.
         if (!_owned && _state.Phase == Phase.Failed && (!want || port is null)) { _state = want ? new(Phase.Failed, Error: NoPort) : new(Phase.Off); return; }
@@ -341,6 +341,8 @@ Get-NetAdapter -Physical | Where-Object { $_.MediaType -eq '802.3' -and $_.Statu
 
     private void DoStart(int tunIndex, Port port, bool cycle)
     {
+        // A share owned on another port is put back first, so that port gets its own DHCP state back.
+        if (_owned && _startedPort != 0 && _startedPort != port.Index) DoStop();
         // Read before _owned is set below, so it stays true for both passes of a first start.
         var first = !_owned;                                // the first start of this share: what was found is captured on its first pass
         // Starting takes the port's link state from the Port passed in, which Tick has already
