@@ -1485,10 +1485,14 @@ public sealed partial class Engine
         if (s.Fec && Alive("speeder"))
         {
             Stop("speeder");
-            SpeederUp();
-            steps.Add("speeder restarted");
-            Recorder?.Event("heal", "speeder restarted");
-            if (HandshakeFresh(6)) return (true, steps);
+            try
+            {
+                SpeederUp();
+                steps.Add("speeder restarted");
+                Recorder?.Event("heal", "speeder restarted");
+                if (HandshakeFresh(6)) return (true, steps);
+            }
+            catch (Exception e) { _log("FEC: " + e.Message); }
         }
         if (s.Fec)
         {
