@@ -269,6 +269,7 @@ public sealed class HotspotShare
         // connection nobody is managing.
         Mark();
         StartResult? r = null;
+        var wasRead = false;
         // Up to three attempts. Every attempt after the first passes cycle: true, so the script
         // restarts Windows' sharing services before starting tethering.
         for (var i = 0; i < 3; i++)
@@ -277,7 +278,7 @@ public sealed class HotspotShare
             _log("هات‌اسپات: " + ForLog(r));
             // the state this feature changed belongs in the marker from the moment it
             // changed it — if we abort mid-way, stopping needs to know what to put back
-            if (firstOwn && i == 0 && r.WasOn is { } w) _wasOn = w;
+            if (firstOwn && !wasRead && r.WasOn is { } w) { _wasOn = w; wasRead = true; }
             // Set after every attempt, even one that failed, so a later DoStop still stops
             // whatever the script may have started and restores the user's hotspot.
             _owned = true;
