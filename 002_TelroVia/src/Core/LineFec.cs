@@ -33,9 +33,9 @@ public static class LineFec
         // separator, or one at index 0, the full text is returned.
         var w = WayWords;
         if (w is null || !HelperWaiting)
-            return WayWords!;
+            return w!;
         var i = w.IndexOf(" + ", StringComparison.Ordinal);
-        return i <= 0 ? WayWords! : w[..i] + " · کمکی از شروع مسابقه";
+        return i <= 0 ? w : w[..i] + " · کمکی از شروع مسابقه";
     }
 
     /// <summary>شمارِ راه‌هایی که با هم به کار می‌روند.</summary>
