@@ -117,7 +117,8 @@ public static class TicketImages
                 BitmapCacheOption.OnLoad).Frames[0];
             return (frame.PixelWidth, frame.PixelHeight);
         } catch (Exception e) when (e is NotSupportedException or FileFormatException or IOException
-                                       or InvalidOperationException or ArgumentException) {
+                                       or InvalidOperationException or ArgumentException
+                                       or COMException) {
             return null;
         }
     }
