@@ -2,7 +2,7 @@
  * Applies and undoes the per-match network changes. Each engine tick goes to LineTick, which
  * compares the wanted mark and hold with _marked and _holding and queues a PowerShell script only
  * when one of them changes. Qos chains those scripts on _qos so they run in call order off the
- * caller's thread, and ClearQos waits on that chain before its own synchronous clear. Wi-Fi
+ * caller's thread, and ClearQos queues its clear on that chain and waits for it. Wi-Fi
  * scanning stays off while a WlanScanGuard is held, until RestoreWifi disposes it, and
  * StartupRestore undoes what an earlier run left in place. WarnHeavy and Metered stand apart from
  * this state.
@@ -73,11 +73,12 @@ public sealed class Tweaks
     {
         // Both flags go false first, so a later tick queues the mark again if it is still wanted.
         // When neither flag was set no script ran, and the clear is skipped. After 20 seconds the
-        // clear runs even if the chain is still busy.
+        // wait ends even if the chain is still busy; the clear still runs after the queued scripts.
         var marked = _marked || _holding; _marked = _holding = false;
         if (!marked) return;
-        _qos.Wait(TimeSpan.FromSeconds(20)); // our last async commit, before the clear may race it
-        WinNet.PowerShell(LineQos.ClearScript(), 30);
+        var clear = _qos.ContinueWith(_ => WinNet.PowerShell(LineQos.ClearScript(), 30), TaskScheduler.Default);
+        _qos = clear; // the clear is queued after our last async commit, so it cannot race it
+        clear.Wait(TimeSpan.FromSeconds(20));
     }
     /// <summary>Heavy traffic during a match: logs it, then names the programs moving the most bytes and tells the user
     /// whether the traffic comes from a program or from outside the tunnel (e.g. a file copy inside the home network).</summary>
