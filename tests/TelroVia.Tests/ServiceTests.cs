@@ -63,6 +63,10 @@ public class ServiceTests : AppFixture
         Assert.Null(await Svc.DeleteVideoComment(v.Id, c!.Id));
         Assert.DoesNotContain((await Svc.VideoComments(v.Id)).Data.Comments, x => x.Id == c.Id);
         Assert.Equal(v.Bytes, (await Http.GetByteArrayAsync(Svc.VideoUrl(v.Src))).Length);
+        // A site answer of unknown length gets no Content-Length, so the player reads to the close.
+        using var unknown = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+        { Content = new StreamContent(new System.IO.Compression.GZipStream(Stream.Null, System.IO.Compression.CompressionMode.Decompress)) };
+        Assert.DoesNotContain("Content-Length", VideoRelay.ResponseHead(unknown));
     }
 
     [Fact]

@@ -110,7 +110,8 @@ public sealed partial class VideoRelay : IDisposable
     if (ok && headers.ContentType is { } type)
       sb.Append("Content-Type: ").Append(type.MediaType).Append("\r\n");
     // Failed responses advertise zero length because Serve sends no body for them.
-    sb.Append("Content-Length: ").Append(ok ? headers.ContentLength ?? 0 : 0).Append("\r\n");
+    if (!ok || headers.ContentLength is not null)
+      sb.Append("Content-Length: ").Append(ok ? headers.ContentLength ?? 0 : 0).Append("\r\n");
     if (headers.ContentRange is { } range)
       sb.Append("Content-Range: ").Append(range).Append("\r\n");
     // Connection: close matches Serve, which handles one request per connection.
