@@ -46,7 +46,7 @@ public static class WeakLink {
         try {
             // An adapter without IPv4 properties never matches; no match passes a null description
             // on.
-            var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.GetIPProperties().GetIPv4Properties()?.Index == u.IfIndex);
+            var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.Supports(NetworkInterfaceComponent.IPv4) && x.GetIPProperties().GetIPv4Properties()?.Index == u.IfIndex);
             // Because of the short-circuit &&, Metered is queried only for Wi-Fi uplinks.
             return Recorder.TetherOf(nic?.Description, u.Wifi, u.Wifi && Tweaks.Metered());
         } catch (System.Exception e) when (e is NetworkInformationException or System.InvalidOperationException or System.PlatformNotSupportedException) { return null; }
