@@ -153,7 +153,7 @@ public static class WifiPower
             if (Saved.Parse(File.ReadAllText(StateFile)) is { } saved)
             {
                 var scheme = saved.Scheme;
-                Write(scheme, saved.Ac, saved.Dc);
+                if (!Write(scheme, saved.Ac, saved.Dc)) return;
                 // The scheme is re-activated only if it is still the active one. If another scheme
                 // became active meanwhile, the saved scheme gets its values back without being
                 // switched to.
