@@ -174,11 +174,11 @@ public sealed class AttachPicker : StackPanel
             chosen = [.. chosen.Take(room)];
         }
 
+        // Every chosen file reserves its slot before the first await, and Sync shows the preparing
+        // note while the batch is processed.
+        _working += chosen.Count;
         foreach (var path in chosen)
         {
-            // Each file reserves a slot before the await, and Sync shows the preparing note while
-            // it is processed.
-            _working++;
             Sync();
             try
             {
