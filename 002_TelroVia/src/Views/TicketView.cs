@@ -92,13 +92,26 @@ public sealed class TicketView : UserControl, IView
             {
                 // The loading hint is added only while no thread has been loaded, and Open has
                 // already cleared the page for a new id.
+                TextBlock? hint = null;
                 if (_t == null)
                 {
-                    _root.Children.Add(new TextBlock { Style = Build.StyleOf("Hint"), Text = L.T("در حال گرفتن گزارش…"), HorizontalAlignment = HorizontalAlignment.Center });
+                    hint = new TextBlock { Style = Build.StyleOf("Hint"), Text = L.T("در حال گرفتن گزارش…"), HorizontalAlignment = HorizontalAlignment.Center };
+                    _root.Children.Add(hint);
                 }
-                (TicketThread? t, ApiException? error) = await _w.Svc.Ticket(_id);
+                string id = _id;
+                (TicketThread? t, ApiException? error) = await _w.Svc.Ticket(id);
+                if (id != _id)
+                {
+                    _busy = false;
+                    await Load();
+                    return;
+                }
                 if (t == null)
                 {
+                    if (hint != null)
+                    {
+                        _root.Children.Remove(hint);
+                    }
                     // On failure a toast appears and any thread already rendered stays on screen
                     // unchanged.
                     _w.Toast(error?.Message ?? L.T("گزارش گرفته نشد"), "error");
