@@ -93,7 +93,8 @@ public sealed class TwoInternetsView : UserControl, IView
         // Joins every value Render reads, so equal strings mean an identical tree; for example
         // Ready, main 12, second 7 and two cards end in "|12:wifi:A,7:usb:B". A null GuideLine
         // joins as an empty field.
-        return string.Join("|", m.State, m.Text, m.MainIfIndex, m.SecondIfIndex, TwoNetCard.GuideLine(m), string.Join(",", _cards.Select(c => $"{c.IfIndex}:{c.Kind}:{c.Name}")));
+        var cards = m.Cards.Count > 0 ? m.Cards : _cards;
+        return string.Join("|", m.State, m.Text, m.MainIfIndex, m.SecondIfIndex, TwoNetCard.GuideLine(m), string.Join(",", cards.Select(c => $"{c.IfIndex}:{c.Kind}:{c.Name}")));
     }
 
     void Render()
