@@ -141,11 +141,11 @@ Get-NetAdapter -Physical | Where-Object { $_.MediaType -eq '802.3' -and $_.Statu
     {
         try
         {
-            // Interfaces without IPv4 properties yield index 0 and are dropped by the filter
-            // below.
+            // Interfaces without IPv4 are skipped before their properties are read, and an index
+            // of 0 is dropped by the filter below.
             var up = new HashSet<int>();
             foreach (var idx in NetworkInterface.GetAllNetworkInterfaces()
-                         .Where(n => n.OperationalStatus == OperationalStatus.Up)
+                         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.Supports(NetworkInterfaceComponent.IPv4))
                          .Select(n => n.GetIPProperties().GetIPv4Properties()?.Index ?? 0)
                          .Where(i => i > 0))
                 up.Add(idx);

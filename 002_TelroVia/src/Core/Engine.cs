@@ -603,7 +603,7 @@ public sealed partial class Engine
             foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
             {
                 var ip = ni.GetIPProperties();
-                if (upIf is { } upIfIndex && ip.GetIPv4Properties()?.Index != upIfIndex) continue;
+                if (upIf is { } upIfIndex && (!ni.Supports(NetworkInterfaceComponent.IPv4) || ip.GetIPv4Properties()?.Index != upIfIndex)) continue;
                 foreach (var a in ip.DnsAddresses)
                 {
                     var s = a.ToString();

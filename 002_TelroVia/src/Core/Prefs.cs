@@ -420,7 +420,7 @@ public sealed record ProblemReport(
             // skipped.
             foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
-                var p = ni.GetIPProperties().GetIPv4Properties();
+                var p = ni.Supports(System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4) ? ni.GetIPProperties().GetIPv4Properties() : null;
                 // The first interface whose index matches decides the kind.
                 if (p != null && p.Index == u.IfIndex) return NetworkKind(ni.NetworkInterfaceType);
             }
