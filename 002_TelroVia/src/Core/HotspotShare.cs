@@ -274,7 +274,7 @@ public sealed class HotspotShare
         // restarts Windows' sharing services before starting tethering.
         for (var i = 0; i < 3; i++)
         {
-            r = ParseStart(WinNet.PowerShell(StartScript("mibeNoTUN", _dns(), cycle: i > 0), 150).Out);
+            r = ParseStart(WinNet.PowerShell(StartScript(Engine.TunIf, _dns(), cycle: i > 0), 150).Out);
             _log("هات‌اسپات: " + ForLog(r));
             // the state this feature changed belongs in the marker from the moment it
             // changed it — if we abort mid-way, stopping needs to know what to put back
@@ -322,7 +322,7 @@ public sealed class HotspotShare
         // Captured before the reset below, because the log line after the script still needs to
         // know whether a restore was asked for.
         var restore = _wasOn;
-        var o = WinNet.PowerShell(StopScript("mibeNoTUN", restore), 150);
+        var o = WinNet.PowerShell(StopScript(Engine.TunIf, restore), 150);
         // The marker is removed whatever the script printed, so a stop is attempted only once per
         // ownership.
         try { File.Delete(Marker); } catch (IOException) { }
@@ -342,10 +342,10 @@ public sealed class HotspotShare
     {
         try
         {
-            // Takes the first adapter named mibeNoTUN whose status is Up. A missing, down or
+            // Takes the first adapter named Engine.TunIf whose status is Up. A missing, down or
             // non-IPv4 adapter all yield 0, which Decide treats as no TUN.
             return NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(i => i.Name == "mibeNoTUN" && i.OperationalStatus == OperationalStatus.Up)
+                .FirstOrDefault(i => i.Name == Engine.TunIf && i.OperationalStatus == OperationalStatus.Up)
                 ?.GetIPProperties().GetIPv4Properties()?.Index ?? 0;
         }
         catch (Exception ex) when (ex is NetworkInformationException or InvalidOperationException) { return 0; }
