@@ -361,7 +361,7 @@ Get-NetAdapter -Physical | Where-Object { $_.MediaType -eq '802.3' -and $_.Statu
         for (var pass = 0; pass < 2; pass++)
         {
             // cycle is true on the second pass and when Recheck calls in after finding no DNS.
-            r = ParseStart(WinNet.PowerShell(StartScript("eBoosterTUN", _dns(), port.Index, cycle || pass > 0), 150).Out);
+            r = ParseStart(WinNet.PowerShell(StartScript(Engine.TunIf, _dns(), port.Index, cycle || pass > 0), 150).Out);
             _log("اشتراک با کابل: " + ForLog(r));
             // Only the first pass of a first start captures originals; a later pass sees
             // connections this class already unshared and would overwrite the list with nothing to
@@ -469,7 +469,7 @@ $d = 'none'; Start-Sleep -Seconds 4; for ($k = 0; $k -lt 3 -and $d -eq 'none'; $
     {
         // Uses what was captured at start or read from the marker: the port, whether to turn its
         // DHCP back on, and the pairs to re-share.
-        var r = WinNet.PowerShell(StopScript("eBoosterTUN", _startedPort, _dhcp, _prev), 150);
+        var r = WinNet.PowerShell(StopScript(Engine.TunIf, _startedPort, _dhcp, _prev), 150);
         // The marker goes even when the script reports an error, so a failed stop is not retried
         // at the next startup.
         try { File.Delete(Marker); } catch (IOException) { }

@@ -2072,7 +2072,7 @@ public sealed partial class Engine
     {
         if (LineFec.Off) return false;
         if (LineFec.Via() is { } v) return LineFecStart($"{v.Ip}:{v.Port}", LineFec.Args(SpeederLocal, $"{v.Ip}:{v.Port}"), 4.5);
-        var target = $"{_cfg!.Host}:27017";
+        var target = $"{_cfg!.Host}:{LineFec.Port}";
         return LineFecStart(target, LineFec.Args(SpeederLocal, target), 4.5);
     }
 

@@ -17,7 +17,7 @@ namespace TelroVia.Core;
 /// <summary>Finds other VPN clients that sit on the default route or as dial-up sessions next to TelroVia.</summary>
 public static class VpnDetect {
     /// <summary>Our own tunnel adapters, never reported.</summary>
-    static bool Ours(string name) => name.Equals("efb0", System.StringComparison.OrdinalIgnoreCase) || name.Equals("eBoosterTUN", System.StringComparison.OrdinalIgnoreCase) || name.Equals("TelroViaTUN", System.StringComparison.OrdinalIgnoreCase);
+    static bool Ours(string name) => name.Equals(Engine.AwgIf, System.StringComparison.OrdinalIgnoreCase) || name.Equals(Engine.TunIf, System.StringComparison.OrdinalIgnoreCase) || name.Equals(Engine.LegacyTunIf, System.StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Plain Ethernet or Wi-Fi adapter types.</summary>
     static bool Plain(NetworkInterfaceType t) => t is NetworkInterfaceType.Ethernet or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx or NetworkInterfaceType.Wireless80211 or NetworkInterfaceType.GigabitEthernet;
