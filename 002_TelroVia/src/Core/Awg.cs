@@ -233,7 +233,7 @@ public static class Awg
         => Uapi(iface, $"spaced=1\nms={ms}\nfor={seconds}\n\n");
 
     /// <summary>A warm spare: dongle-if pinned to dists and the crown's endpoint, under the spaced
-    /// gap, for seconds — the AUTHORITATIVE crown dongle gets ms=0 (issue10a.md F22); without a
+    /// gap, for seconds — the AUTHORITATIVE crown dongle gets ms=0; without a
     /// crown shape everything is warm and the issued order's FIRST member takes it.</summary>
     public static void SetWarm(string iface, int ifIndex, string dst, int ms, int seconds)
         => Uapi(iface, $"warm=1\nif={ifIndex}\ndst={dst ?? ""}\nms={ms}\nfor={seconds}\n\n");

@@ -36,13 +36,13 @@ public sealed class MatchData
     public double LastSeen { get; set; }
     public string? Target { get; set; }
 
-    /// <summary>Which SERVER[PORT] the router engine dialled on this engagement (#127): `1` = the edge node's public AS server
+    /// <summary>Which SERVER[PORT] the router engine dialled on this engagement: `1` = the edge node's public AS server
     /// port `SERVER0`, `0` = the secondary port, `2` = the transit node's listener port `ConnectionHint`. The peer ALWAYS
     /// dials the endpoint the engine opened, so this makes a switch observable in status/report; null on a match with no
     /// peer (or a data.json written by an older app).</summary>
     public string? ServerId { get; set; }
 
-    /// <summary>Which router slot was active (#128) — `a` or `1`. Null when no router was configured this match, or for
+    /// <summary>Which router slot was active — `a` or `1`. Null when no router was configured this match, or for
     /// older rows.</summary>
     public string? Network { get; set; }
     public List<MatchEvent> Events { get; set; } = new();
@@ -58,13 +58,13 @@ public sealed class MatchData
     /// attribute each port's packets/bytes/burst separately.</summary>
     public int? Port { get; set; }
 
-    /// <summary>#157: how this engagement's peer reached PUBG — `direct` or `transit`; null on a token-reuse resume (the
+    /// <summary>How this engagement's peer reached PUBG — `direct` or `transit`; null on a token-reuse resume (the
     /// hand never engaged, so it cannot know this run's gateway) and on data.json written by an older app.</summary>
     public string? Via { get; set; }
 
-    /// <summary>#163: the peer's TOTAL downlink bytes when the match ended — the engine's Downlink cumulative for the
+    /// <summary>The peer's TOTAL downlink bytes when the match ended — the engine's Downlink cumulative for the
     /// winning attempt client leg and everything stitched before it. Exact where the sample byte counter silently
-    /// plateaus. Null when the log carries no connect-engine block (pre-#163 captures, a match that never engaged).</summary>
+    /// plateaus. Null when the log carries no connect-engine block (older captures, a match that never engaged).</summary>
     public long? MultiBytes { get; set; }
 
     /// <summary>Which log the multi-leg count was read from: official|station|app-packet.</summary>
@@ -98,7 +98,7 @@ public sealed class MatchData
         ["port"] = Port,
         // The gateway the match was detected on (direct|transit), for `status`; null where the match never detected one.
         ["via"] = Via,
-        // The connect-engine's downlink total at MatchEnd (#163): the peer's genuine bytes, winning multi-leg included.
+        // The connect-engine's downlink total at MatchEnd: the peer's genuine bytes, winning multi-leg included.
         ["multi_bytes"] = MultiBytes,
         ["multi_kind"] = MultiKind,
     };
@@ -108,7 +108,7 @@ public sealed class MatchData
         // A non-object node, or a missing or non-numeric start, rejects the whole record; every
         // other key is optional.
         if (d is not JsonObject || JsonFile.Num(d, "start") is not { } s) return null;
-        // #157: keep the field only when it is one of the two real values, null on anything else.
+        // Keep the field only when it is one of the two real values, null on anything else.
         string? vialive = JsonFile.Str(d, "via");
         // Fec and Reported default to false when absent. The int and long casts drop fractions,
         // e.g. a stored port of 443.9 reloads as 443 and a multi_bytes of 1234.7 as 1234.

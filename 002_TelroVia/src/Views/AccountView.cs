@@ -39,7 +39,7 @@ public sealed class AccountView : UserControl, IView
 	/// null or empty.
 	/// </summary>
 	readonly TextBlock _name = new() { Style = Build.StyleOf("RowTitle") };
-	// #2282 - shown under the name while the account's name needs editing
+	// Shown under the name while the account's name needs editing
 	// (NameWarning). The control is built once and only shown or hidden.
 	readonly WrapPanel _nameFix = new() { Visibility = Visibility.Collapsed, Margin = new(0, 6, 0, 2) };
 	/// <summary>
@@ -54,7 +54,7 @@ public sealed class AccountView : UserControl, IView
 	readonly TextBlock _traffic = new() { Style = Build.StyleOf("RowSub") };
 	readonly TextBlock _expiry = new() { Style = Build.StyleOf("RowSub") };
 
-	// #2192 - a separate download package: its own row while she has one, so
+	// A separate download package: its own row while she has one, so
 	// what it is for is said where she is looking. Nothing here pays; buying
 	// stays on the site.
 	readonly TextBlock _download = new() { Style = Build.StyleOf("RowSub"), TextWrapping = TextWrapping.Wrap };
@@ -72,7 +72,7 @@ public sealed class AccountView : UserControl, IView
 	readonly AvatarCircle _avatar = new(64);
 	readonly Button _pick = new() { Style = Build.StyleOf("BtnSm"), Margin = new(0, 0, 8, 0) };
 	readonly Button _removePhoto = new() { Style = Build.StyleOf("BtnSm"), Margin = new(0, 0, 8, 0) };
-	// #2198 - a refused, too-big or unreadable picture said nothing and looked
+	// A refused, too-big or unreadable picture said nothing and looked
 	// like nothing had been tried. Shown under the buttons, same place either way.
 	readonly TextBlock _photoErr = new()
 	{
@@ -124,7 +124,7 @@ public sealed class AccountView : UserControl, IView
 	/// </summary>
 	readonly Button _logout;
 
-	// #2196, #2198 - the email, invite and DNS cards. Each is drawn from its own
+	// The email, invite and DNS cards. Each is drawn from its own
 	// data and redrawn only when that changes, not by every poll.
 	readonly Border _emailCard = new() { Style = Build.StyleOf("Card"), Visibility = Visibility.Collapsed };
 	readonly Border _inviteCard = new() { Style = Build.StyleOf("Card"), Visibility = Visibility.Collapsed };
@@ -159,7 +159,7 @@ public sealed class AccountView : UserControl, IView
 		_w = w;
 		var root = new DashPanel { Auto = true };
 
-		// #2282 - the warning sits OUTSIDE the edit button so it is read even by
+		// The warning sits OUTSIDE the edit button so it is read even by
 		// someone who never opens the dialog. WrapPanel keeps the button and a
 		// long warning side by side when there is room and under each other when
 		// there is not.
@@ -198,8 +198,8 @@ public sealed class AccountView : UserControl, IView
 		d.Children.Add(_ident);
 
 		// Who they are, this computer, what is included, when it ends. Wrapped in
-		// a card because a bare stack of lines has no edges and low contrast
-		// (#1557); a line with no route -- like this one -- reads as the status it
+		// a card because a bare stack of lines has no edges and low contrast;
+		// a line with no route -- like this one -- reads as the status it
 		// is, not as a button.
 		root.Children.Add(Build.Card(ProfileRow(d),
 			Line("monitor", L.T("این دستگاه"), _device),
@@ -220,7 +220,7 @@ public sealed class AccountView : UserControl, IView
 		// Adds the email, invite and DNS cards between the device list and the footer.
 		BuildExtras(root);
 
-		// #2274 - these two leave the page (the site in the browser, signing
+		// These two leave the page (the site in the browser, signing
 		// out), so they sit together away from the things that stay in the app
 		var foot = new UniformGrid { Columns = 2, Margin = new(0, 12, 0, 0) };
 		var web = new Button
@@ -253,7 +253,7 @@ public sealed class AccountView : UserControl, IView
 	}
 
 	/// <summary>
-	/// #2282 - the name block with the profile picture and its buttons beside
+	/// The name block with the profile picture and its buttons beside
 	/// it. The person and the picture are one identity, so they stay one group.
 	/// </summary>
 	Border ProfileRow(StackPanel who)
@@ -599,7 +599,7 @@ public sealed class AccountView : UserControl, IView
 	}
 
 	/// <summary>
-	/// #2192 - states that they have a separate download package and what it
+	/// States that they have a separate download package and what it
 	/// is for, so nobody reads the extra one as a replacement for the main
 	/// plan. Hidden while there is none.
 	/// </summary>
@@ -690,7 +690,7 @@ public sealed class AccountView : UserControl, IView
 		// follows, with a top border only when there are device rows above it.
 		if (_devicesError is not null) _devices.Children.Add(DevicesError(_devicesError));
 
-		// The limit, stated where someone about to hit it will be (#1557)
+		// The limit, stated where someone about to hit it will be
 		_devices.Children.Add(new Border
 		{
 			BorderBrush = Build.Res("Line"),
@@ -707,7 +707,7 @@ public sealed class AccountView : UserControl, IView
 
 	Border DeviceRow(DeviceInfo d, bool first)
 	{
-		// Name first, then its status line (#1557). "This device" is a state;
+		// Name first, then its status line. "This device" is a state;
 		// only the other devices' rows get a remove button.
 		var head = new WrapPanel();
 		head.Children.Add(new TextBlock { Text = d.Name, Style = Build.StyleOf("RowTitle"), VerticalAlignment = VerticalAlignment.Center });
@@ -740,7 +740,7 @@ public sealed class AccountView : UserControl, IView
 		// that button.
 		if (!d.Current)
 		{
-			// The label alone cannot say which device it will remove (#220)
+			// The label alone cannot say which device it will remove
 			remove = new Button
 			{
 				Style = Build.StyleOf("BtnSm"),
@@ -791,7 +791,7 @@ public sealed class AccountView : UserControl, IView
 	async System.Threading.Tasks.Task Logout()
 	{
 		// Say what leaving here does to the connection, and that coming back in
-		// needs the password (#1557)
+		// needs the password
 		if (!await _w.Confirm(L.T("از حساب خارج می‌شوی؟"),
 			L.T("اگر با حسابت وصل باشی اتصال قطع می‌شود. برای ورود دوباره رمز لازم است."),
 			L.T("خروج"))) return;
@@ -820,21 +820,19 @@ public sealed class AccountView : UserControl, IView
 		}
 	}
 
-	// ─── #2196/#2198/#2199 ───
-
 	void BuildExtras(Panel root)
 	{
 		// Email and invite stay collapsed until RenderEmail and RenderInvite find data for them.
 		root.Children.Add(_emailCard);
 		root.Children.Add(_inviteCard);
 
-		// #2236 - Cell, not SectionHead on its own: a bare head child sits at its
+		// Cell, not SectionHead on its own: a bare head child sits at its
 		// intrinsic width in this grid rather than across the column.
 		root.Children.Add(Cell(SectionHead(L.T("آیپی برای DNS"), new TextBlock()), _dnsCard));
 	}
 
 	/// <summary>
-	/// #2236, #2283 - a header and its card as one column of the dashboard
+	/// A header and its card as one column of the dashboard
 	/// grid. Span 1 is written out so the intent is on the line.
 	/// </summary>
 	static StackPanel Cell(UIElement title, UIElement card)
@@ -846,7 +844,7 @@ public sealed class AccountView : UserControl, IView
 	}
 
 	/// <summary>
-	/// #2196 - each card is drawn once per change, not on every state tick.
+	/// Each card is drawn once per change, not on every state tick.
 	/// Rebuilding on every tick would wipe a half-typed email address.
 	/// </summary>
 	void RenderExtras(AccountInfo? a) { RenderEmail(a); RenderInvite(a?.Referral); }
@@ -955,7 +953,7 @@ public sealed class AccountView : UserControl, IView
 
 		var stack = new StackPanel { Margin = new(14, 12, 14, 14) };
 		stack.Children.Add(Build.Title(L.T("کد دعوت")));
-		// Set as a code or link, not inside a sentence (#660)
+		// Set as a code or link, not inside a sentence
 		stack.Children.Add(new TextBlock
 		{
 			Text = r.Code,
@@ -966,7 +964,7 @@ public sealed class AccountView : UserControl, IView
 			Margin = new(0, 6, 0, 0)
 		});
 
-		// #366, #2020 - the package invites earn is named in the sentence it is
+		// The package invites earn is named in the sentence it is
 		// spoken in, so nobody reads a count alone as guaranteed extra.
 		stack.Children.Add(Word(Invite.Summary(r.Invited, r.Discounts), 4));
 
@@ -1026,7 +1024,7 @@ public sealed class AccountView : UserControl, IView
 		var stack = new StackPanel { Margin = new(14, 12, 14, 14) };
 
 		// Said before the numbers, in one sentence, so nobody wonders whether
-		// these are what their browsers will use (#120, #2199)
+		// these are what their browsers will use
 		stack.Children.Add(Word(L.T("DNS ما فقط به آیپی‌هایی جواب می‌دهد که اینجا ثبت کرده باشی (برای کنسول و آیفون)."), 0));
 
 		if (_dnsIps is { } d)
@@ -1075,7 +1073,7 @@ public sealed class AccountView : UserControl, IView
 
 	// One address the person types into their console or router. A button each
 	// rather than a copy-on-click line: what it copies is said beside it, and the
-	// word "copy" is on the control itself (#278, #502).
+	// word "copy" is on the control itself.
 	Border ServerBox(string label, string address)
 	{
 		var button = new Button { Style = Build.StyleOf("BtnSm"), Content = L.T("کپی"), VerticalAlignment = VerticalAlignment.Center };
