@@ -198,7 +198,7 @@ public static class BestLocation
         // no saved ping get null, so the tie-break needs both pings saved. A score-based pick
         // still takes its name from the saved entry.
         var candidates = onlineIds.Select(id => new FindCandidate(id, "", "",
-            pings.TryGetValue(id, out var p) ? p : (double?)null)).ToList();
+            pings.TryGetValue(id, out var p) ? p : null)).ToList();
         var pick = Decide(sim, candidates);
         // Freshness is not checked here; CanReuse tests age and network. A null choice or a
         // PingOnly result gives null, so only a test-based choice is reused.

@@ -458,7 +458,7 @@ try {
         {
             "yes" => true,
             "no" => false,
-            _ => (bool?)null
+            _ => null
         };
     }
 

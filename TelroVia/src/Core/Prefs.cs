@@ -186,7 +186,7 @@ public sealed class Prefs
     }
 
     /// <summary>The site's own DNS addresses (from the server policy, not user prefs), with a fixed fallback.</summary>
-    public string SiteDnsAddresses { get { lock (_lock) { var d = _o["auto_policy"] is JsonObject o ? TelroVia.Core.AutoPolicy.Parse(o).Dns : (IReadOnlyList<string>)Array.Empty<string>(); return d.Count > 0 ? string.Join(", ", d) : "203.0.113.53"; } } }
+    public string SiteDnsAddresses { get { lock (_lock) { var d = _o["auto_policy"] is JsonObject o ? TelroVia.Core.AutoPolicy.Parse(o).Dns : Array.Empty<string>(); return d.Count > 0 ? string.Join(", ", d) : "203.0.113.53"; } } }
     /// <summary>Text for the address box: the user's typed values, else the site list when "our DNS" is chosen.</summary>
     public string DnsBoxes { get { lock (_lock) { var typed = JsonFile.Str(_o, "dns_only") ?? ""; return LabDns.ParseAddresses(typed).Item1.Count > 0 ? typed : JsonFile.Bool(_o, "dns_ours") == true ? SiteDnsAddresses : ""; } } }
     /// <summary>The "our DNS" choice: choosing it clears the typed addresses.</summary>

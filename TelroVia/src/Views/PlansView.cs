@@ -192,7 +192,7 @@ public sealed class PlansView : UserControl, IView
         var row = Build.Row(Tiers.IconOf(tier), body, null, true, "Muted");
         // Reaches into the row as built: its child is a DockPanel whose first child is the Icon,
         // which is recoloured with the tier's brush.
-        if (tier is not null) ((Icon)((DockPanel)((Decorator)row).Child).Children[0]).Foreground = Tiers.Brush(tier);
+        if (tier is not null) ((Icon)((DockPanel)row.Child).Children[0]).Foreground = Tiers.Brush(tier);
         return new Border
         {
             Style = Build.StyleOf("Card"),
@@ -287,7 +287,7 @@ public sealed class PlansView : UserControl, IView
             CornerRadius = new CornerRadius(999), Padding = new Thickness(10, 2, 10, 2),
             VerticalAlignment = VerticalAlignment.Center,
             Child = p.IsDownload
-                ? (UIElement)Badge("download", L.T("بسته\u200Cی دانلود"), ink)
+                ? Badge("download", L.T("بسته\u200Cی دانلود"), ink)
                 : p.Tier == "diamond"
                     ? Badge("gem", Tiers.Name(p.Tier), ink)
                     : new TextBlock { Text = Tiers.Name(p.Tier), Foreground = ink, FontSize = 12, FontWeight = FontWeights.Bold },
