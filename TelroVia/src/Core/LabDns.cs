@@ -16,9 +16,8 @@ public static class LabDns
         var list = new List<string>();
         foreach (var part in (text ?? "").Split([',', '،', ' ', ';', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var a = part;
-            if (!AwgConfFormat.IsIPv4(a)) return ([], L.F("«{0}» آدرس DNS درستی نیست", part));
-            if (!list.Contains(a)) list.Add(a);
+            if (!AwgConfFormat.IsIPv4(part)) return ([], L.F("«{0}» آدرس DNS درستی نیست", part));
+            if (!list.Contains(part)) list.Add(part);
         }
         return (list, null);
     }

@@ -329,18 +329,17 @@ public partial class HomeView : UserControl, IView
                 MinWidth = 72,
             };
             AutomationProperties.SetName(play, L.T("اجرای ") + found.Game.Name);
-            var game = found;
             play.Click += (_, _) =>
             {
                 // Each launch result maps to its own toast: started, waiting for Steam to connect,
                 // or failed.
-                switch (_w.Svc.LaunchGame(game))
+                switch (_w.Svc.LaunchGame(found))
                 {
                     case AppService.LaunchResult.Started:
-                        _w.Toast(L.F("{0} اجرا می‌شود…", game.Game.Name), "success");
+                        _w.Toast(L.F("{0} اجرا می‌شود…", found.Game.Name), "success");
                         break;
                     case AppService.LaunchResult.WaitingForSteam:
-                        _w.Toast(L.F("استیم در حال وصل شدن است؛ بعد از وصل شدن، {0} خودش اجرا می‌شود…", game.Game.Name), "info");
+                        _w.Toast(L.F("استیم در حال وصل شدن است؛ بعد از وصل شدن، {0} خودش اجرا می‌شود…", found.Game.Name), "info");
                         break;
                     default:
                         _w.Toast(L.T("اجرای بازی ممکن نشد؛ از خود بازی بازش کن."), "error");

@@ -298,8 +298,7 @@ public sealed class LoginView : WPF.UserControl, IView
             };
             System.Windows.Automation.AutomationProperties.SetName(replace, L.F("خروج «{0}» و ورود اینجا", [d.Name]));
             // Each handler captures its own device, so a click replaces the device of that row.
-            var device = d;
-            replace.Click += async (_, _) => await Replace(device);
+            replace.Click += async (_, _) => await Replace(d);
             // Only the first device's button is kept, to receive focus.
             first ??= replace;
             text.Children.Add(replace);

@@ -219,8 +219,7 @@ public sealed class VideosView : UserControl, IView
         // avatar and stats.
         meRow.Children.Add(titleBlock);
 
-        var stack = new StackPanel { Margin = new Thickness(8, 0, 8, 26), Children = { coverButton, meRow } };
-        return stack;
+        return new StackPanel { Margin = new Thickness(8, 0, 8, 26), Children = { coverButton, meRow } };
     }
 
     /// <summary>قالب دکمهٔ بی‌ظاهر.</summary>
