@@ -24,7 +24,7 @@ public static class VpnDetect {
 
     /// <summary>Pure logic on the adapter list: up, non-loopback, not ours and not ignored. PPP sessions are always reported; other adapters only when they carry a default route and look like a tunnel, a VPN, or are not plain Ethernet/Wi-Fi.</summary>
     public static List<Other> Classify(IEnumerable<Card> cards) {
-        List<Other> per = [];
+        List<Other> others = [];
         foreach (var c in cards) {
             if (!c.Up || Ours(c.Name) || c.Type == NetworkInterfaceType.Loopback) continue;
             // Both patterns are matched against name and description joined by a space, so a
@@ -34,17 +34,17 @@ public static class VpnDetect {
             if (Ignored.IsMatch(id)) continue;
             // Dial-up sessions are reported by connection name with Windows set, because rasdial
             // later needs that name; unlike other adapters they need no default route.
-            if (c.Type == NetworkInterfaceType.Ppp) { per.Add(new Other(c.Name, true)); continue; }
+            if (c.Type == NetworkInterfaceType.Ppp) { others.Add(new Other(c.Name, true)); continue; }
             // For other adapters both conditions must hold: a Wi-Fi card with a default route but
-            // no VPN keyword fails hopAci, and a tunnel adapter without a default route fails
+            // no VPN keyword fails looksLikeVpn, and a tunnel adapter without a default route fails
             // Default.
-            bool hopAci = c.Type == NetworkInterfaceType.Tunnel || Vpnish.IsMatch(id) || !Plain(c.Type);
-            if (!c.Default || !hopAci) continue;
+            bool looksLikeVpn = c.Type == NetworkInterfaceType.Tunnel || Vpnish.IsMatch(id) || !Plain(c.Type);
+            if (!c.Default || !looksLikeVpn) continue;
             // The description is shown when present; a blank or whitespace-only description falls
             // back to the adapter name.
-            per.Add(new Other(string.IsNullOrWhiteSpace(c.Description) ? c.Name : c.Description, false));
+            others.Add(new Other(string.IsNullOrWhiteSpace(c.Description) ? c.Name : c.Description, false));
         }
-        return per;
+        return others;
     }
 
     /// <summary>Live read of the box: interfaces via .NET, default routes (0.0.0.0/0 and 0.0.0.0/1) from the Windows route table.</summary>
