@@ -452,7 +452,7 @@ function Probe {
 }
 $d = 'none'; Start-Sleep -Seconds 4; for ($k = 0; $k -lt 3 -and $d -eq 'none'; $k++) { $d = Probe }; Say 'DNS' $d
 
-""".Replace("@PREFIX@", "192.168.137."), 60).Out);
+""".Replace("@PREFIX@", AppService.HotspotPrefix), 60).Out);
         // Dns is "yes", "no" or "none" from the probe, or "-" when the script printed nothing.
         _log("اشتراک با کابل: کابل وصل شد، DNS=" + (r.Dns ?? "-"));
         // Called while Run still holds the lock; since _owned is already true, this restart keeps
@@ -611,7 +611,7 @@ try {
   Say 'OK' '1'
 } catch { Say 'ERR' ('exception-' + ($_.Exception.Message -replace '\s+', ' ')) }
 """.Replace("@TUN@", tunAlias).Replace("@DNS@", dns?.Replace("'", "''")).Replace("@LAN@", lan.ToString(CultureInfo.InvariantCulture))
-    .Replace("@CYCLE@", cycle ? "1" : "0").Replace("@PREFIX@", "192.168.137.");
+    .Replace("@CYCLE@", cycle ? "1" : "0").Replace("@PREFIX@", AppService.HotspotPrefix);
 
     /// <summary>
     /// Unshares only the tunnel and the port; when dhcp is 1 and the port still exists, it removes
@@ -697,7 +697,7 @@ try {
   Say 'OK' '1'
 } catch { Say 'ERR' ('exception-' + ($_.Exception.Message -replace '\s+', ' ')) }
 """.Replace("@TUN@", tunAlias).Replace("@LAN@", lan.ToString(CultureInfo.InvariantCulture))
-    .Replace("@DHCP@", dhcp ? "1" : "0").Replace("@PREFIX@", "192.168.137.")
+    .Replace("@DHCP@", dhcp ? "1" : "0").Replace("@PREFIX@", AppService.HotspotPrefix)
     .Replace("@PREV@", string.Join(",", prev.Where(IsPair).Select(p => "'" + p + "'")));
 
     /// <summary>

@@ -413,7 +413,7 @@ try {
   Say 'DNS' $d
 } catch { Say 'ERR' ('exception-' + ($_.Exception.Message -replace '\s+', ' ')) }
 """).Replace("@TUN@", PsQuoted(tunAlias)).Replace("@DNS@", PsQuoted(dns))
-            .Replace("@CYCLE@", cycle ? "1" : "0").Replace("@PREFIX@", "192.168.137.");
+            .Replace("@CYCLE@", cycle ? "1" : "0").Replace("@PREFIX@", AppService.HotspotPrefix);
 
     /// <summary>Turn the hotspot off and, only if it was on before we turned it on, put
     /// the user's one back on. On the restore path this waits a moment, starts tethering on
@@ -446,7 +446,7 @@ try {
   Say 'OK' '1'
 } catch { Say 'ERR' ('exception-' + ($_.Exception.Message -replace '\s+', ' ')) }
 """).Replace("@TUN@", PsQuoted(tunAlias)).Replace("@RESTORE@", restore ? "1" : "0")
-            .Replace("@PREFIX@", "192.168.137.");
+            .Replace("@PREFIX@", AppService.HotspotPrefix);
 
     // --- parsing, kept free of I/O ---
 

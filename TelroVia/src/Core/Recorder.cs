@@ -166,7 +166,7 @@ public sealed class Recorder(Engine engine, Action<string> log)
     {
         // Behind the local FEC proxy a FecPort of 0 yields null without falling back to the
         // endpoint or session port.
-        if (st.Fec && info.Endpoint.Contains("127.0.0.1:4096"))
+        if (st.Fec && info.Endpoint.Contains(Engine.SpeederLocal))
             return st.FecPort > 0 ? st.FecPort : null;
         var c = info.Endpoint.LastIndexOf(':');
         // An endpoint ending in ":51820" gives 51820; a missing, unparsable or out-of-range port
