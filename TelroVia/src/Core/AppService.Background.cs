@@ -46,8 +46,8 @@ public sealed partial class AppService
         Admin = WinNet.IsAdmin();
         // Engine is created first because Prefs and StartVersion both go through it.
         Engine = new Engine(Log.Write);
-        Hotspot = new HotspotShare(Log.Write, () => "172.19.0.2");
-        Cable = new CableShare(Log.Write, () => "172.19.0.2");
+        Hotspot = new HotspotShare(Log.Write, () => Engine.ShareDns);
+        Cable = new CableShare(Log.Write, () => Engine.ShareDns);
         Cable.Ports();
         HostnameLookup.Install();
         // Marks an existing install: saved prefs, an account file or a usage file all count as

@@ -280,7 +280,7 @@ public static class EtwNet
     /// <summary>
     /// Inclusive range, 5730 to 5739.
     /// </summary>
-    private static bool InMatchRange(int port) => port is >= 5730 and <= 5739;
+    private static bool InMatchRange(int port) => port is >= Engine.MatchPortMin and <= Engine.MatchPortMax;
 
     /// <summary>
     /// Combines two bytes high-first; bytes 0x16 0x62 give 5730.

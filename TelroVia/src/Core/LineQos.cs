@@ -44,7 +44,7 @@ public static class LineQos
     /// <summary>ترافیکِ بازی را نگه می‌دارد و پروکسی را تا <paramref name="bitsPerSecond"/> محدود می‌کند.</summary>
     public static string HoldScript(long bitsPerSecond)
         => Remove("hold*") + Remove("keep-*")
-           + Add("keep-match", $"-IPDstPortStartMatchCondition 5730 -IPDstPortEndMatchCondition 5739 -DSCPAction {GameDscp} -Precedence 200")
+           + Add("keep-match", $"-IPDstPortStartMatchCondition {Engine.MatchPortMin} -IPDstPortEndMatchCondition {Engine.MatchPortMax} -DSCPAction {GameDscp} -Precedence 200")
            + Add("keep-tunnel", $"-IPSrcPrefixMatchCondition '10.66.0.0/16' -DSCPAction {GameDscp} -Precedence 200")
            + Add("hold", $"-AppPathNameMatchCondition 'sing-box.exe' -ThrottleRateActionBitsPerSecond {bitsPerSecond} -Precedence 100");
 
